@@ -1,0 +1,58 @@
+using Dorrinor.Core.Services;
+using Dorrinor.FormSetLib;
+using Dorrinor.FormSetLib.Engine.Data;
+using Dorrinor.FormSetLib.Engine.Helpers;
+using Dorrinor.FormSetLib.Engine.Interfaces;
+using Dorrinor.FormSetLib.Engine.Managers;
+using Dorrinor.FormSetLib.Engine.Services;
+using Dorrinor.FormSetLib.Service;
+using Dorrinor.Models.Models;
+using Dorrinor.AIv2;
+using Dorrinor.AIv2.Services;
+using Dorrinor.AIv2.Services.Cube;
+using Dorrinor.AIv2.Services.Interfaces;
+using Dorrinor.AIv2.Services.Tables;
+using Dorrinor.AIv2.Dto;
+using Dorrinor.FormSetLib.Slot.FormEngine.DorrinorFormSetBase.Cube;
+using Ganss.Xss;
+using Markdig;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Components.Web.Virtualization;
+using Microsoft.AspNetCore.StaticFiles;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using Microsoft.JSInterop;
+using MudBlazor;
+using System.Collections.Concurrent;
+using System.Linq.Expressions;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using static Dorrinor.FormSetLib.Engine.Data.FormInstanceSlot;
+using Dorrinor.FormSetLib.Slot.FormEngine.DorrinorFormSetBase.Helpers;
+using Dorrinor.FormSetLib.Slot.FormEngine.DorrinorFormSetCallerMethod;
+
+namespace Dorrinor.FormSetLib
+{
+    public class _Imports
+    {
+        protected void Execute()
+        {
+        }
+
+        [Inject] ILoggerFactory inj_loggerFactory { get; set; }
+        [Inject] IJSRuntime inj_jsRuntime { get; set; }
+        [Inject] ISnackbar inj_snackbar { get; set; }
+        [Inject] IDialogService inj_dialogService { get; set; }
+        [Inject] IStaticDataService inj_staticDataService { get; set; }
+        [Inject] IConfiguration inj_configuration { get; set; }
+        [Inject] IDbContextFactory<Dorrinor.Models.CubeDbContext> ContextFactory { get; set; }
+    }
+}
