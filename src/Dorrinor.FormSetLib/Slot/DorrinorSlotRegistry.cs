@@ -66,13 +66,13 @@ public class DorrinorSlotRegistry : IDorrinorSlotRegistry
             _mappings.TryAdd(fullName, type);
             
             // 处理带 Zenberio / Dorrinor 前缀的简写
-            if (fullName.StartsWith("Zenberio") && fullName.Length > 4)
+            if (fullName.StartsWith("Zenberio") && fullName.Length > 8)
             {
-                _mappings.TryAdd(fullName.Substring(4), type);
+                _mappings.TryAdd(fullName.Substring(8), type);
             }
-            else if (fullName.StartsWith("Dorrinor") && fullName.Length > 3) 
+            else if (fullName.StartsWith("Dorrinor") && fullName.Length > 8) 
             {
-                _mappings.TryAdd(fullName.Substring(3), type);
+                _mappings.TryAdd(fullName.Substring(8), type);
             }
         }
     }

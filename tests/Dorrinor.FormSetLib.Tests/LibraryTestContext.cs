@@ -1,0 +1,49 @@
+using Dorrinor.Models;
+using Dorrinor.Stubs;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor.Services;
+
+namespace Dorrinor.FormSetLib.Tests;
+
+/// <summary>
+/// 与示例宿主相同的服务注册(AddMudServices + AddDorrinorStubs),数据库为内存 SQLite。
+/// </summary>
+public abstract class LibraryTestContext : BunitContext
+{
+    private readonly SqliteConnection _keepAlive;
+
+    protected LibraryTestContext(Dictionary<string, string?>? settings = null)
+    {
+        var connectionString = $"Data Source=test-{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
+        _keepAlive = new SqliteConnection(connectionString);
+        _keepAlive.Open();
+
+        Configuration = new ConfigurationBuilder().AddInMemoryCollection(settings ?? new()).Build();
+        Services.AddSingleton(Configuration);
+        Services.AddMudServices();
+        Services.AddDorrinorStubs(connectionString);
+        JSInterop.Mode = JSRuntimeMode.Loose;
+
+        using var db = new CubeDbContext(new DbContextOptionsBuilder<CubeDbContext>().UseSqlite(_keepAlive).Options);
+        db.Database.EnsureCreated();
+    }
+
+    protected IConfiguration Configuration { get; }
+
+    // MudBlazor 的服务只实现 IAsyncDisposable,xunit 调用 Dispose 时改走异步释放
+    private bool _disposed;
+
+    protected override void Dispose(bool disposing)
+    {
+        if (_disposed) return;
+        _disposed = true;
+        if (disposing)
+        {
+            DisposeAsync().AsTask().GetAwaiter().GetResult();
+            _keepAlive.Dispose();
+        }
+    }
+}
