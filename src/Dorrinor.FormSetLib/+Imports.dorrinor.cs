@@ -1,19 +1,5 @@
 using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib;
-using Dorrinor.FormSetLib.Engine.Data;
-using Dorrinor.FormSetLib.Engine.Helpers;
-using Dorrinor.FormSetLib.Engine.Interfaces;
-using Dorrinor.FormSetLib.Engine.Managers;
-using Dorrinor.FormSetLib.Engine.Services;
-using Dorrinor.FormSetLib.Service;
-using Dorrinor.Models.Models;
-using Dorrinor.AIv2;
-using Dorrinor.AIv2.Services;
-using Dorrinor.AIv2.Services.Cube;
-using Dorrinor.AIv2.Services.Interfaces;
-using Dorrinor.AIv2.Services.Tables;
-using Dorrinor.AIv2.Dto;
-using Dorrinor.FormSetLib.Slot.FormEngine.DorrinorFormSetBase.Cube;
 using Ganss.Xss;
 using Markdig;
 using Microsoft.AspNetCore.Components;
@@ -35,9 +21,6 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static Dorrinor.FormSetLib.Engine.Data.FormInstanceSlot;
-using Dorrinor.FormSetLib.Slot.FormEngine.DorrinorFormSetBase.Helpers;
-using Dorrinor.FormSetLib.Slot.FormEngine.DorrinorFormSetCallerMethod;
 
 namespace Dorrinor.FormSetLib
 {

@@ -41,3 +41,11 @@ public class sys_user
     public string account { get; set; } = string.Empty;
     public string? display_name { get; set; }
 }
+
+/// <summary>项目成员及其角色(项目用户题按角色列出候选用户)。</summary>
+public class sys_project_user
+{
+    public Guid project_id { get; set; }
+    public Guid user_id { get; set; }
+    public string role_name { get; set; } = string.Empty;
+}

@@ -23,6 +23,7 @@ public class CubeDbContext : DbContext
     public DbSet<patient_event_form_audit_state> patient_event_form_audit_state => Set<patient_event_form_audit_state>();
     public DbSet<form_ai_summary_cache> form_ai_summary_cache => Set<form_ai_summary_cache>();
     public DbSet<sys_user> sys_user => Set<sys_user>();
+    public DbSet<sys_project_user> sys_project_user => Set<sys_project_user>();
 
     // The stand-ins' own tables.
     public DbSet<form_answer> form_answer => Set<form_answer>();
@@ -100,6 +101,8 @@ public class CubeDbContext : DbContext
             e.ToTable("sys_user");
             e.HasKey(x => x.id);
         });
+
+        modelBuilder.Entity<sys_project_user>(e => e.HasKey(x => new { x.project_id, x.user_id, x.role_name }));
 
         modelBuilder.Entity<form_answer>(e =>
         {

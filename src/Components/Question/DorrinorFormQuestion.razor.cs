@@ -11,8 +11,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
 using MudBlazor;
 using System.Text.Json;
-using WSGC = Dorrinor.Core.Constants.WebSettingGlobalConstants;
-using WSC = Dorrinor.Core.Constants.WebSettingConstants;
 
 namespace Dorrinor.FormSetLib.Components.Question;
 

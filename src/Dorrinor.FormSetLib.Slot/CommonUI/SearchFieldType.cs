@@ -52,5 +52,20 @@ public enum SearchFieldType
     /// 日期选择器
     /// 用于选择单个日期
     /// </summary>
-    DatePicker
+    DatePicker,
+
+    /// <summary>
+    /// 数值输入框
+    /// </summary>
+    Number,
+
+    /// <summary>
+    /// 下拉选择(MultiSelect 决定单选或多选)
+    /// </summary>
+    Select,
+
+    /// <summary>
+    /// 单个日期
+    /// </summary>
+    Date
 }

@@ -1,7 +1,6 @@
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib.Enums;
-using Dorrinor.FormSetLib.Model.EmrParams;
 using Dorrinor.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

@@ -2,7 +2,6 @@ using Dorrinor.Core.FormSetDC;
 using Dorrinor.Core.Models;
 using Dorrinor.FormSetLib.Base;
 using Dorrinor.FormSetLib.Models;
-using Dorrinor.FormSetLib.Slot.FormEngine.SlotView;
 using Dorrinor.Models;
 using MudBlazor;
 using Microsoft.AspNetCore.Components;

@@ -1,11 +1,8 @@
 using System.Collections.Concurrent;
-using Dorrinor.AIv2.Services;
 using Dorrinor.FormSetLib.Enums;
-using Dorrinor.FormSetLib.Utils;
 using Dorrinor.FormSetLib.Models;
 using Dorrinor.Core.Services;
 using Dorrinor.Models;
-using Dorrinor.Models.AI;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

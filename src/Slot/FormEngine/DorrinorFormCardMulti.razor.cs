@@ -2,10 +2,6 @@ using AngleSharp.Html.Parser;
 using Dorrinor.Core;
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.FormSetLib.Enums;
-using Dorrinor.FormSetLib.Extentions;
-using Dorrinor.FormSetLib.Helper;
-using Dorrinor.FormSetLib.Request;
-using Dorrinor.FormSetLib.Services;
 using Dorrinor.FormSetLib.Slot.Dialog;
 using Dorrinor.Models;
 using Markdig;
@@ -14,7 +10,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.Extensions.Logging;
 using MudBlazor;
-using static Dorrinor.FormSetLib.Slot.FormEngine.AllQuestionBase;
 
 namespace Dorrinor.FormSetLib.Slot.FormEngine;
 

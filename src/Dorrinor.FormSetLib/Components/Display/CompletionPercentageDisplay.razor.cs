@@ -1,4 +1,3 @@
-using Dorrinor.Core.Attribute;
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.Core.Services;
 using Dorrinor.Models;

@@ -1,8 +1,4 @@
-using Dorrinor.FormSetLib.Components.Charts;
-using Dorrinor.FormSetLib.Components.Dialog;
-using Dorrinor.FormSetLib.Components.Vue3;
 using Dorrinor.FormSetLib.Enums;
-using Dorrinor.FormSetLib.Services.IEventHandler;
 using Dorrinor.Models;
 using Microsoft.AspNetCore.Components;
 

@@ -1,11 +1,9 @@
 using System.Linq.Expressions;
 using System.Text.Json;
 using Dorrinor.Core.FormSetDC;
-using Dorrinor.Core.Logging;
 using Dorrinor.Core.Models;
 using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib.Components.Debug;
-using Dorrinor.FormSetLib.Components.FormContainer.FieldView;
 using Dorrinor.FormSetLib.Components.Tip;
 using Dorrinor.FormSetLib.Enums;
 using Dorrinor.FormSetLib.Slot.FormEngine;
@@ -18,9 +16,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
-using Dorrinor.Core.Exceptions;
 using Dorrinor.FormSetLib.Slot.Visualization;
-using Dorrinor.Core.Answers;
 using Dorrinor.FormSetLib.Base;
 
 namespace Dorrinor.FormSetLib.Components.Question;

@@ -7,7 +7,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
 using Dorrinor.Core.Services;
-using Dorrinor.Core.Layout;
 using Dorrinor.Models;
 using MudBlazor;
 

@@ -1,10 +1,7 @@
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.FormSetLib.Base;
 using Dorrinor.FormSetLib.Enums;
-using Dorrinor.FormSetLib.Events;
 using Dorrinor.FormSetLib.Slot.Dialog;
-using Dorrinor.FormSetLib.Slot.FormEngine.FormSummary;
-using Dorrinor.FormSetLib.Slot.FormEngine.FormCard;
 using Dorrinor.Models;
 using MudBlazor;
 using Microsoft.Extensions.Logging;
@@ -122,12 +119,12 @@ public partial class DorrinorFormCardMulti : Base.Base, IAsyncDisposable
 		return GetCellDisplayText(FormSetService.GetQuestionValue(question, subCardId), question);
 	}
 
-	private bool IsSummaryQuestionVisible(form_question question, Guid? subCardId)
+	private bool IsSummaryQuestionVisible(form_question question, Guid? subCardId = null)
 	{
 		return FormSetService?.TryGetQuestionStatus(question, subCardId) ?? false;
 	}
 
-	private bool IsSummaryCardVisible(form_card card, Guid? subCardId)
+	private bool IsSummaryCardVisible(form_card card, Guid? subCardId = null)
 	{
 		return FormCardVisibilityHelper.IsEffectiveVisible(FormSetService, card.id, subCardId);
 	}
@@ -450,7 +447,7 @@ public partial class DorrinorFormCardMulti : Base.Base, IAsyncDisposable
 
 			// 行内编辑：点击"新增记录"后，查看/编辑发生在行内（字段变为表单控件，点击字段即输入）。
 			// 弹窗 DorrinorFormCardMultiEditDialog 被内联方式完全替代，本处不再实例化。
-			await OpenKeyInlineEdit(newSubCardId.Value, isNew: true, keyOption ?? string.Empty);
+			await OpenKeyInlineEdit(newSubCardId.Value, isAdding: true, keyOption ?? string.Empty);
 		}
 		catch (Exception ex)
 		{

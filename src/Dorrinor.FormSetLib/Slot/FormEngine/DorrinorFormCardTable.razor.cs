@@ -15,10 +15,8 @@ using Dorrinor.Core;
 using Dorrinor.Core.Services;
 using Dorrinor.HtmlEditor;
 using Dorrinor.Models;
-using Dorrinor.Models.Special;
 using System.Text.Json;
 using System.Text.Encodings.Web;
-using Dorrinor.FormSetLib.Constants;
 using Dorrinor.FormSetLib.Components.Question;
 
 namespace Dorrinor.FormSetLib.Slot.FormEngine

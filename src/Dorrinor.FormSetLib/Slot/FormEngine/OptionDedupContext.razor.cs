@@ -1,5 +1,4 @@
 #nullable disable
-using Dorrinor.Core.Layout;
 using Dorrinor.Core.FormSetDC;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
@@ -36,7 +35,7 @@ public sealed class OptionDedupContext
     /// <summary>
     /// 判断某条选项是否应在当前记录下被禁用（已被同级其他子记录选中且当前记录未选中）
     /// </summary>
-    internal bool IsOptionDisabled(form_question question, Guid? currentSubCardId, string option, bool isSelectedInCurrentRecord)
+    internal bool IsOptionDisabled(form_question question, Guid? currentSubCardId, string option, bool isSelectedInCurrentRecord = false)
     {
         if (question.id != QuestionId)
         {

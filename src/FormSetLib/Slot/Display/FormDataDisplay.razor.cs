@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Dorrinor.Core.Auth;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
@@ -12,12 +11,9 @@ using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib.Base;
 using System.Security.Claims;
 using Microsoft.Extensions.Configuration;
-using Dorrinor.Core.Config;
 using Microsoft.AspNetCore.Components.Authorization;
-using Dorrinor.Core.ViewModels.Components.Common;
 using Dorrinor.FormSetLib.Slot.Dialog;
 using System.IO;
-using Dorrinor.Core.Js;
 
 namespace Dorrinor.FormSetLib.Slot.Display;
 

@@ -13,9 +13,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib.Models;
-using Dorrinor.FormSetLib.Tools;
 using Dorrinor.Models;
-using Dorrinor.FormSetLib.Search;
 
 namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
 {

@@ -1,12 +1,7 @@
 #nullable enable
-using Dorrinor.AIv2;
 using Dorrinor.HtmlEditor;
-using Dorrinor.AIv2.Client.Tools;
 using Dorrinor.FormSetLib.Base;
-using Dorrinor.FormSetLib.Repo;
 using Dorrinor.Models;
-using Dorrinor.Models.Enums;
-using Dorrinor.Models.Types;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -14,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using MudBlazor;
 using System.Security.Claims;
 using System.Text.Json;
-using SnapshotService = Dorrinor.Models.EF.SnapshotService;
 
 namespace Dorrinor.FormSetLib.Slot.FormEngine
 {

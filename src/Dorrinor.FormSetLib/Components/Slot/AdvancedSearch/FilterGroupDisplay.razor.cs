@@ -1,5 +1,3 @@
-using Dorrinor.Helper.Model;
-using Dorrinor.Helper.Model.EavModels;
 using Microsoft.AspNetCore.Components;
 
 namespace Dorrinor.FormSetLib.Slot.AdvancedSearch;

@@ -237,7 +237,7 @@ namespace Dorrinor.FormSetLib.Slot.FormEngine
         private sealed record KeyOptionRow(string Option, List<Guid> Records);
         private sealed record PendingMultipleRecord(IFormsetService Service, form_card SourceCard, Guid SubCardId);
 
-        private async Task HandleView(Guid rowData, Guid? focusQuestionId)
+        private async Task HandleView(Guid rowData, Guid? focusQuestionId = null)
         {
             try
             {

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text;
-using Dorrinor.Core.Caches;
-using Dorrinor.AIv2.Helpers;
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib.Slot.Dialog;
@@ -969,12 +967,12 @@ public partial class DorrinorFormChildMultiSummaryPanel : Dorrinor.FormSetLib.Ba
         {
             var childIgnoreVisibility = ignoreCardVisibility ||
                                         !IsEditableCardSelfVisible(card, subCardId);
-            var nextAncestry = new HashSet<Guid>(ancestry) { card.id };
+            var wrapperAncestry = new HashSet<Guid>(ancestry) { card.id };
             foreach (var node in GetEditableDirectNodesByCard(card))
             {
                 if (node is form_card childCard)
                 {
-                    CollectEditableQuestions(childCard, result, hasMultipleAncestor, subCardId, nextAncestry,
+                    CollectEditableQuestions(childCard, result, hasMultipleAncestor, subCardId, wrapperAncestry,
                         childIgnoreVisibility);
                 }
             }

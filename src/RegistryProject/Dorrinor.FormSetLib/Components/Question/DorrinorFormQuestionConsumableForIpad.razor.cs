@@ -1,6 +1,5 @@
 using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib.Base;
-using Dorrinor.FormSetLib.Components.Input;
 using Dorrinor.FormSetLib.Components.Question;
 using Dorrinor.FormSetLib.Enums;
 using Dorrinor.Models;

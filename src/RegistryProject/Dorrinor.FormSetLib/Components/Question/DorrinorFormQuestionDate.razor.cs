@@ -1,9 +1,7 @@
-using Dorrinor.AIv2;
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib.Base;
 using Dorrinor.FormSetLib.Components.Debug;
-using Dorrinor.FormSetLib.Components.Input;
 using Dorrinor.FormSetLib.Components.Tip;
 using Dorrinor.FormSetLib.Enums;
 using Dorrinor.HtmlEditor;

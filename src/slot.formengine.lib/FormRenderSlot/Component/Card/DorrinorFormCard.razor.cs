@@ -1,6 +1,5 @@
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.Core.Services;
-using Dorrinor.FormSetLib.Components.Card.Table;
 using Dorrinor.FormSetLib.Components.Question;
 using Dorrinor.FormSetLib.Enums;
 using Dorrinor.HtmlEditor;

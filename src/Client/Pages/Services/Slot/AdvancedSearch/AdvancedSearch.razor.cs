@@ -1,10 +1,6 @@
 using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib.Models;
-using Dorrinor.Helpers;
 using Dorrinor.Models;
-using Dorrinor.Models.AI;
-using Dorrinor.Models.Core;
-using Dorrinor.Models.Extensions;
 using MudBlazor;
 using System.Runtime.CompilerServices;
 using System.Text.Json;

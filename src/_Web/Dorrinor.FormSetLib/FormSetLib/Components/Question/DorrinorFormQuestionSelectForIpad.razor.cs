@@ -1,12 +1,9 @@
-using Dorrinor.Core.Extensions;
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.Core.Services;
-using Dorrinor.FormSetLib.Components.Anchor;
 using Dorrinor.FormSetLib.Components.Tip;
 using Dorrinor.FormSetLib.Enums;
 using Dorrinor.FormSetLib.Slot.FormEngine;
 using Dorrinor.FormSetLib.Slot.Visualization;
-using Dorrinor.FormSetLib.Slot.Heatmap;
 using Dorrinor.HtmlEditor;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -130,7 +127,7 @@ public class DorrinorFormQuestionSelectForIpad : Base.Base, IAsyncDisposable
     /// </summary>
     [Parameter]
     [EditorRequired]
-    public Models.form_question Question { get; set; } = null!;
+    public Dorrinor.Models.form_question Question { get; set; } = null!;
 
     /// <summary>
     /// 是否显示全选按钮

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.Core.Services;
-using Dorrinor.FormSetLib.Card;
-using Dorrinor.FormSetLib.Card.Cascading;
 using Dorrinor.FormSetLib.Components.Display;
 using Dorrinor.Models;
 using Microsoft.AspNetCore.Components;

@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using Dorrinor.Core.FormSetDC;
 using Dorrinor.Core.Services;
 using Dorrinor.FormSetLib.Enums;
-using Dorrinor.FormSetLib.Params;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
