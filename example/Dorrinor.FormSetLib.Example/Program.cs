@@ -18,11 +18,12 @@ builder.Services.AddCascadingAuthenticationState();
 
 var app = builder.Build();
 
-// 每次启动使用一个全新的 SQLite 文件
-using (var db = app.Services.GetRequiredService<IDbContextFactory<CubeDbContext>>().CreateDbContext())
+// 每次启动使用一个全新的 SQLite 文件,并载入示例表单集
+await using (var db = await app.Services.GetRequiredService<IDbContextFactory<CubeDbContext>>().CreateDbContextAsync())
 {
-    db.Database.EnsureDeleted();
-    db.Database.EnsureCreated();
+    await db.Database.EnsureDeletedAsync();
+    await db.Database.EnsureCreatedAsync();
+    await SampleDataLoader.LoadAsync(db, Path.Combine(app.Environment.ContentRootPath, "SampleData", "sample-formset.json"));
 }
 
 app.UseFormSetLibStaticFiles();

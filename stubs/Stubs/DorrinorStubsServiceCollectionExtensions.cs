@@ -13,7 +13,7 @@ public static class DorrinorStubsServiceCollectionExtensions
 {
     /// <summary>
     /// Registers CubeDbContext (SQLite, <paramref name="connectionString"/>) through a context factory, the static data
-    /// service, the consumable data service and the configured-user AuthenticationStateProvider.
+    /// service, the consumable data service, the form set service factory and the configured-user AuthenticationStateProvider.
     /// The host creates / seeds the database itself (e.g. <c>db.Database.EnsureCreated()</c>).
     /// </summary>
     public static IServiceCollection AddDorrinorStubs(this IServiceCollection services, string connectionString)
@@ -28,8 +28,8 @@ public static class DorrinorStubsServiceCollectionExtensions
 
         services.AddScoped<IConsumableDataService, ConsumableDataService>();
 
-        // TODO FormSetServiceFactory: register the factory here once it exists, e.g.
-        // services.AddScoped<FormSetServiceFactory>();
+        // 表单集服务工厂(每个电路/作用域一个);它的构造函数同时把数据库登记给静态的 FormsetHelper
+        services.AddScoped<FormSetServiceFactory>();
 
         services.AddScoped<ConfiguredUserAuthenticationStateProvider>();
         services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<ConfiguredUserAuthenticationStateProvider>());

@@ -15,7 +15,7 @@ public abstract class LibraryTestContext : BunitContext
 {
     private readonly SqliteConnection _keepAlive;
 
-    protected LibraryTestContext(Dictionary<string, string?>? settings = null)
+    protected LibraryTestContext(Dictionary<string, string?>? settings = null, bool seedSample = false)
     {
         var connectionString = $"Data Source=test-{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
         _keepAlive = new SqliteConnection(connectionString);
@@ -29,7 +29,16 @@ public abstract class LibraryTestContext : BunitContext
 
         using var db = new CubeDbContext(new DbContextOptionsBuilder<CubeDbContext>().UseSqlite(_keepAlive).Options);
         db.Database.EnsureCreated();
+        if (seedSample)
+        {
+            SampleDataLoader.LoadAsync(db, Path.Combine(AppContext.BaseDirectory, "sample-formset.json")).GetAwaiter().GetResult();
+        }
     }
+
+    /// <summary>示例数据的固定 id(见 sample-formset.json 的 _readme)</summary>
+    protected static Guid Sample(char prefix, int number) => Guid.Parse($"{new string(prefix, 8)}-0000-0000-0000-{number:D12}");
+
+    protected CubeDbContext CreateDb() => Services.GetRequiredService<IDbContextFactory<CubeDbContext>>().CreateDbContext();
 
     protected IConfiguration Configuration { get; }
 
