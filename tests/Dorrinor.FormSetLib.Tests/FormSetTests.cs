@@ -114,6 +114,20 @@ public class FormSetTests : LibraryTestContext
     }
 
     [Fact]
+    public void An_archived_event_is_read_only()
+    {
+        using (var db = CreateDb())
+        {
+            db.patient_event.Single(e => e.id == Sample('7', 1)).event_status = "已归档";
+            db.SaveChanges();
+        }
+        var pc = RenderIndex(AdaptiveDeviceType.PC, EventId);
+
+        Assert.True(pc.WaitForElement($"#question-{Sample('5', 1)} input").HasAttribute("disabled"));
+        Assert.DoesNotContain(pc.FindAll("button"), b => b.TextContent.Trim() == "提交");
+    }
+
+    [Fact]
     public void Phone_submit_raises_OnSubmit_only_when_required_questions_are_answered()
     {
         var submitted = 0;
