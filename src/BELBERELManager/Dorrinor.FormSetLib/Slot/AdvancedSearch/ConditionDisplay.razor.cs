@@ -552,6 +552,11 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
                             {
                                 valueMultiOptions = new List<string> { s };
                             }
+                            else if (Condition.Value is JsonElement { ValueKind: JsonValueKind.Array } imported)
+                            {
+                                // 导入的 JSON 中多选值为数组
+                                valueMultiOptions = imported.EnumerateArray().Select(e => e.ToString()).ToList();
+                            }
                             else
                             {
                                 valueMultiOptions = new List<string>();
