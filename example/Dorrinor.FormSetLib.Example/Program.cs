@@ -27,6 +27,10 @@ await using (var db = await app.Services.GetRequiredService<IDbContextFactory<Cu
 }
 
 app.UseFormSetLibStaticFiles();
+// 文件题把上传写到 {当前目录}/wwwroot/uploads,展示与预览读 /uploads/{文件名}。上传目录不入库,启动时 wwwroot 可能还不存在
+// (此时 Web 根目录不提供任何文件),所以单独提供该目录
+var uploads = Directory.CreateDirectory(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "uploads")).FullName;
+app.UseStaticFiles(new StaticFileOptions { FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(uploads), RequestPath = "/uploads" });
 app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();

@@ -205,6 +205,7 @@ public class DorrinorFormFormForIpadSingle : Base.Base, IAsyncDisposable
                                     __builder2.AddAttribute(27, "class", "question-content");
                                     __builder2.AddAttribute(28, "b-peler6lius");
                                     __builder2.OpenComponent<Components.Question.DorrinorFormQuestionForIpad>(29);
+                                    __builder2.SetKey(currentQuestion.id);
                                     __builder2.AddComponentParameter(30, "Question", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(
             currentQuestion
             ));
