@@ -194,6 +194,7 @@ public class ImagePreviewDialog : ComponentBase
         if (CanGoNext)
         {
             _currentImageIndex++;
+            MudDialog?.StateHasChanged();
         }
     }
 
@@ -205,6 +206,7 @@ public class ImagePreviewDialog : ComponentBase
         if (CanGoPrevious)
         {
             _currentImageIndex--;
+            MudDialog?.StateHasChanged();
         }
     }
 

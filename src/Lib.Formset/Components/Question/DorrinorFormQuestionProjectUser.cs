@@ -68,7 +68,7 @@ public class DorrinorFormQuestionProjectUser : Base.Base
     [Parameter, EditorRequired] public form_question Question { get; set; } = default!;
     [Parameter] public Guid? SubCardId { get; set; }
     [Parameter] public bool IsReadOnly { get; set; }
-    [CascadingParameter] public IFormsetService? FormSetService { get; set; }
+    [CascadingParameter(Name = "FormSetService")] public IFormsetService? FormSetService { get; set; }
 
     protected override async Task OnParametersSetAsync() {
         await base.OnParametersSetAsync();
