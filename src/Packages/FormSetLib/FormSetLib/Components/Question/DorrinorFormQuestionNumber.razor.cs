@@ -207,7 +207,7 @@ public class DorrinorFormQuestionNumber : Base.Base, IAsyncDisposable
             builder.AddComponentParameter(45, "Margin", Margin.Dense);
             builder.AddComponentParameter(46, "Disabled", Question.is_disabled || IsReadOnly);
             builder.AddComponentParameter(47, "Immediate", true);
-            builder.AddComponentParameter(48, "HelperText", _errorText);
+            builder.AddComponentParameter(48, "ErrorText", _errorText);
             builder.AddComponentParameter(49, "Error", !string.IsNullOrEmpty(_errorText));
             builder.AddComponentReferenceCapture(50, component => _numberField = (MudNumericField<decimal?>)component);
             builder.CloseComponent();
