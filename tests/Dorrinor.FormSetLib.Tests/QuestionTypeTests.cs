@@ -63,12 +63,13 @@ public class QuestionTypeTests : LibraryTestContext
     }
 
     [Fact]
-    public async Task Text_shows_a_stored_link_and_refuses_a_value_past_its_max_length()
+    public async Task Text_shows_a_stored_link_and_its_required_and_max_length_checks()
     {
         var pc = RenderIndex();
         await pc.InvokeAsync(() => _service!.SetQuestionValue(Question(2), "https://example.com/zhang"));
         pc.WaitForAssertion(() => Assert.Equal("https://example.com/zhang", pc.Find($"{Q(2)} a").GetAttribute("href")));
 
+        Assert.Contains("此项为必填项", pc.Find(Q(1)).TextContent);
         var name = pc.Find($"{Q(1)} input");
         name.Input(new string('张', 51));
         name.Blur();

@@ -366,7 +366,7 @@ namespace Dorrinor.FormSetLib.Components.Question
            builder.AddComponentParameter(64, "Margin", Margin.Dense);
            builder.AddComponentParameter(65, "Disabled", Question.is_disabled || IsReadOnly);
            builder.AddComponentParameter(66, "Immediate", true);
-           builder.AddComponentParameter(67, "HelperText", _errorText);
+           builder.AddComponentParameter(67, "ErrorText", _errorText);
            builder.AddComponentParameter(68, "Error", !string.IsNullOrEmpty(_errorText));
            builder.CloseComponent();
        }
