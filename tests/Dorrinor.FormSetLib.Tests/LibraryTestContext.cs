@@ -15,6 +15,9 @@ public abstract class LibraryTestContext : BunitContext
 {
     private readonly SqliteConnection _keepAlive;
 
+    // 测试类并行运行,机器较慢时渲染与数据库往返需要更长的等待
+    static LibraryTestContext() => DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+
     protected LibraryTestContext(Dictionary<string, string?>? settings = null, bool seedSample = false)
     {
         var connectionString = $"Data Source=test-{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
