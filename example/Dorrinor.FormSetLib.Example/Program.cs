@@ -31,6 +31,8 @@ app.UseFormSetLibStaticFiles();
 // (此时 Web 根目录不提供任何文件),所以单独提供该目录
 var uploads = Directory.CreateDirectory(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "uploads")).FullName;
 app.UseStaticFiles(new StaticFileOptions { FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(uploads), RequestPath = "/uploads" });
+// 路由放在静态文件之后:.gltf/.glb 等由 UseFormSetLibStaticFiles 按其 MIME 类型提供,而不是先匹配到 MapStaticAssets 的端点
+app.UseRouting();
 app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
