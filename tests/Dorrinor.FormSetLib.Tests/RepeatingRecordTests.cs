@@ -92,6 +92,19 @@ public class RepeatingRecordTests : LibraryTestContext
     }
 
     [Fact]
+    public void Linked_card_lists_the_source_records_without_adding_or_deleting()
+    {
+        var index = RenderIndex(BaseForm);
+        SeedSurgery("冠脉支架植入术");
+        index.Render();
+
+        var linked = Multi(index, Sample('4', 8));
+        linked.WaitForAssertion(() => Assert.Contains("冠脉支架植入术", linked.Markup));
+        Assert.True(Button(linked, "添加记录").HasAttribute("disabled"));
+        Assert.DoesNotContain(linked.FindAll("button"), b => b.GetAttribute("aria-label") == "删除");
+    }
+
+    [Fact]
     public void Edit_then_cancel_restores_the_answers()
     {
         var index = RenderIndex(SurgeryForm);
