@@ -273,7 +273,7 @@ public class DorrinorFormQuestionNumberForIpad : Base.Base, IAsyncDisposable
             builder.AddComponentParameter(91, "Margin", Margin.Dense);
             builder.AddComponentParameter(92, "Disabled", Question.is_disabled || IsReadOnly);
             builder.AddComponentParameter(93, "Immediate", true);
-            builder.AddComponentParameter(94, "HelperText", _errorText);
+            builder.AddComponentParameter(94, "ErrorText", _errorText);
             builder.AddComponentParameter(95, "Error", !string.IsNullOrEmpty(_errorText));
             builder.AddComponentReferenceCapture(96, component => _numberField = (MudNumericField<decimal?>)component);
             builder.CloseComponent();

@@ -198,7 +198,7 @@ namespace Dorrinor.FormSetLib.Components.Question
                 builder.AddComponentParameter(55, "Margin", Margin.Dense);
                 builder.AddComponentParameter(56, "Disabled", Question.is_disabled || IsReadOnly);
                 builder.AddComponentParameter(57, "Immediate", true);
-                builder.AddComponentParameter(58, "HelperText", _errorText);
+                builder.AddComponentParameter(58, "ErrorText", _errorText);
                 builder.AddComponentParameter(59, "Error", !string.IsNullOrEmpty(_errorText));
                 builder.CloseComponent();
             }
@@ -217,7 +217,7 @@ namespace Dorrinor.FormSetLib.Components.Question
                 builder.AddComponentParameter(70, "Margin", Margin.Dense);
                 builder.AddComponentParameter(71, "Disabled", Question.is_disabled || IsReadOnly);
                 builder.AddComponentParameter(72, "Immediate", true);
-                builder.AddComponentParameter(73, "HelperText", _errorText);
+                builder.AddComponentParameter(73, "ErrorText", _errorText);
                 builder.AddComponentParameter(74, "Error", !string.IsNullOrEmpty(_errorText));
                 builder.CloseComponent();
             }
