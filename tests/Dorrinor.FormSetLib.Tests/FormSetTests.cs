@@ -41,7 +41,7 @@ public class FormSetTests : LibraryTestContext
                 .Add(x => x.OnFormSetServiceChanged, (IFormsetService s) => _service = s)
                 .Add(x => x.OnSubmit, () => onSubmit?.Invoke())))
             .FindComponent<DorrinorFormSetIndex>();
-        index.WaitForAssertion(() => Assert.NotNull(_service), TimeSpan.FromSeconds(5));
+        index.WaitForAssertion(() => Assert.NotNull(_service));
         return index;
     }
 
@@ -161,6 +161,21 @@ public class FormSetTests : LibraryTestContext
 
     private static IElement RadioOf(IRenderedComponent<DorrinorFormSetIndex> pc, int question, string option)
         => pc.FindAll($"#question-{Sample('5', question)} label").First(l => l.TextContent.Contains(option)).Closest("div[blazor\\:onmousedown]")!;
+
+    [Fact]
+    public void Normal_card_shows_its_tip_collapses_and_lays_two_questions_inline()
+    {
+        var pc = RenderIndex(AdaptiveDeviceType.PC, EventId);
+        var card = pc.FindComponents<DorrinorFormCard>().First(c => c.Instance.Card.id == Sample('4', 1));
+        Assert.Contains("请如实填写患者基本信息", card.Find(".my-card-header").TextContent);
+
+        card.Find(".my-card-header").Click();
+        Assert.StartsWith("display: none", card.Find(".my-card-header + div").GetAttribute("style"));
+
+        var inline = pc.FindComponents<DorrinorFormCard>().First(c => c.Instance.Card.id == Sample('4', 9)).Find(".dorrinor-inline-question-group");
+        Assert.Equal(2, inline.QuerySelectorAll("[id^=question-]").Length);
+        Assert.Equal("~", inline.QuerySelector(".dorrinor-inline-question-separator")!.TextContent);
+    }
 
     [Fact]
     public void Table_card_renders_a_question_per_cell_and_alerts_on_a_bad_parameter()

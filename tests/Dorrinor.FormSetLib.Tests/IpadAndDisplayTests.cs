@@ -92,10 +92,10 @@ public class IpadAndDisplayTests : LibraryTestContext
     {
         var cut = RenderIpad<DorrinorFormFormForIpadSingle>(1, () => { });
         string Progress() => cut.Find(".progress-text").TextContent.Trim();
-        Assert.StartsWith("第 1 题", Progress());
+        cut.WaitForAssertion(() => Assert.StartsWith("第 1 题", Progress()));
 
         Button(cut, "下一步").Click();
-        Assert.StartsWith("第 1 题", Progress());
+        cut.WaitForAssertion(() => Assert.StartsWith("第 1 题", Progress()));
         _snackbar.WaitForAssertion(() => Assert.Contains("请填写必填题：【姓名】", _snackbar.Markup));
 
         TypeText(cut, 1, "张三");
@@ -105,7 +105,7 @@ public class IpadAndDisplayTests : LibraryTestContext
         Assert.DoesNotContain("张三", cut.Find($"#question-{Sample('5', 2)}").TextContent);
 
         Button(cut, "返回上一题").Click();
-        Assert.StartsWith("第 1 题", Progress());
+        cut.WaitForAssertion(() => Assert.StartsWith("第 1 题", Progress()));
         Assert.Equal("张三", cut.Find($"#question-{Sample('5', 1)} input").GetAttribute("value"));
     }
 
@@ -153,7 +153,7 @@ public class IpadAndDisplayTests : LibraryTestContext
     private IRenderedComponent<FormDataAIDisplay> RenderSummary(string expected)
     {
         var cut = Render<FormDataAIDisplay>(p => p.Add(x => x.PatientEventId, EventId));
-        cut.WaitForAssertion(() => Assert.Contains(expected, cut.Find(".markdown-content").TextContent), TimeSpan.FromSeconds(5));
+        cut.WaitForAssertion(() => Assert.Contains(expected, cut.Find(".markdown-content").TextContent));
         return cut;
     }
 
@@ -203,7 +203,7 @@ public class IpadAndDisplayTests : LibraryTestContext
 
         Configuration["AliyunConfig:ApiKey"] = "sk-test";
         Button(cut, "重试").Click();
-        cut.WaitForAssertion(() => Assert.Contains("张三", cut.Find(".markdown-content").TextContent), TimeSpan.FromSeconds(5));
+        cut.WaitForAssertion(() => Assert.Contains("张三", cut.Find(".markdown-content").TextContent));
         Assert.Equal("qwen-plus-latest", CacheRow(cut, "张三").model_name);
 
         cut.FindAll(".toggle-btn").Single(t => t.TextContent.Contains("原始数据")).Click();

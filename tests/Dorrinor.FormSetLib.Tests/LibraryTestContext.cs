@@ -6,6 +6,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor.Services;
 
+// 组件测试依赖渲染与数据库往返的时序,按类串行运行,避免在核数少的机器上互相拖慢
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Dorrinor.FormSetLib.Tests;
 
 /// <summary>
@@ -15,7 +18,7 @@ public abstract class LibraryTestContext : BunitContext
 {
     private readonly SqliteConnection _keepAlive;
 
-    // 测试类并行运行,机器较慢时渲染与数据库往返需要更长的等待
+    // 机器较慢时渲染与数据库往返需要更长的等待
     static LibraryTestContext() => DefaultWaitTimeout = TimeSpan.FromSeconds(10);
 
     protected LibraryTestContext(Dictionary<string, string?>? settings = null, bool seedSample = false)

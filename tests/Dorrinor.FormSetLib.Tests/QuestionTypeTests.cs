@@ -40,7 +40,7 @@ public class QuestionTypeTests : LibraryTestContext
             .Add(x => x.Patient_event_id, EventId.ToString())
             .Add(x => x.AdaptiveDeviceType, device)
             .Add(x => x.OnFormSetServiceChanged, (IFormsetService s) => _service = s));
-        index.WaitForAssertion(() => Assert.NotNull(_service), TimeSpan.FromSeconds(5));
+        index.WaitForAssertion(() => Assert.NotNull(_service));
         return index;
     }
 
@@ -98,8 +98,11 @@ public class QuestionTypeTests : LibraryTestContext
         pc.WaitForAssertion(() => Assert.Contains("↑", pc.Find(Q(51)).TextContent)); // 后缀 60~100
 
         pc = await SaveThenReopenAsync();
-        Assert.Equal("172.4", pc.Find($"{Q(3)} input").GetAttribute("value"));
-        Assert.Equal(["1", "30", "0"], pc.FindAll($"{Q(4)} input").Select(i => i.GetAttribute("value")));
+        pc.WaitForAssertion(() =>
+        {
+            Assert.Equal("172.4", pc.Find($"{Q(3)} input").GetAttribute("value"));
+            Assert.Equal(["1", "30", "0"], pc.FindAll($"{Q(4)} input").Select(i => i.GetAttribute("value")));
+        });
     }
 
     [Fact]
@@ -112,8 +115,11 @@ public class QuestionTypeTests : LibraryTestContext
         pc.WaitForAssertion(() => Assert.Equal(250m, Value(3)));
 
         pc = await SaveThenReopenAsync((3, 30m), (51, 300m));
-        Assert.Contains("输入值不能小于 50", pc.Find(Q(3)).TextContent);
-        Assert.Contains("输入值不能大于 250", pc.Find(Q(51)).TextContent);
+        pc.WaitForAssertion(() =>
+        {
+            Assert.Contains("输入值不能小于 50", pc.Find(Q(3)).TextContent);
+            Assert.Contains("输入值不能大于 250", pc.Find(Q(51)).TextContent);
+        });
     }
 
     [Fact]

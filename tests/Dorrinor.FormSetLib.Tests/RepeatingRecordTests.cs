@@ -44,7 +44,7 @@ public class RepeatingRecordTests : LibraryTestContext
                 .Add(x => x.MultipleRecordSaved, saved)
                 .Add(x => x.MultipleRecordsDeleted, deleted)))
             .FindComponent<DorrinorFormSetIndex>();
-        index.WaitForAssertion(() => Assert.NotNull(_service), TimeSpan.FromSeconds(5));
+        index.WaitForAssertion(() => Assert.NotNull(_service));
         return index;
     }
 
