@@ -62,8 +62,9 @@ public class FormSetTests : LibraryTestContext
             Assert.Contains("人口学资料", pc.Markup);
         });
         Assert.Single(pc.FindComponents<DorrinorFormSetPC>());
-        // 系统管理员能看到调试信息
+        // 系统管理员能看到调试信息:表单集 id 与表单中被规则隐藏的题目
         Assert.Contains(Sample('2', 1).ToString(), pc.Markup);
+        Assert.Contains("隐藏题目", pc.Markup);
 
         _service = null;
         var phone = RenderIndex(AdaptiveDeviceType.Phone, EventId);
