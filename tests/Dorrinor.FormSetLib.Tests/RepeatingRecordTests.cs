@@ -18,6 +18,7 @@ public class RepeatingRecordTests : LibraryTestContext
     private static readonly Guid Surgery = Sample('4', 4), Devices = Sample('4', 41), Lesions = Sample('4', 7);
     private IFormsetService? _service;
     private IRenderedComponent<MudDialogProvider> _dialogs = null!;
+    private IRenderedComponent<MudSnackbarProvider> _snackbars = null!;
     private readonly List<(Guid CardId, Guid SubCardId)> _saved = new();
     private readonly List<(Guid CardId, Guid SubCardId)> _deleted = new();
 
@@ -30,7 +31,7 @@ public class RepeatingRecordTests : LibraryTestContext
     private IRenderedComponent<DorrinorFormSetIndex> RenderIndex(Guid form)
     {
         Render<MudPopoverProvider>();
-        Render<MudSnackbarProvider>();
+        _snackbars = Render<MudSnackbarProvider>();
         _dialogs = Render<MudDialogProvider>();
         Func<IFormsetService, form_card, Guid, Task> saved = (_, card, id) => { _saved.Add((card.id, id)); return Task.CompletedTask; };
         Func<IFormsetService, IReadOnlyList<(Guid, Guid)>, Task> deleted = (_, targets) => { _deleted.AddRange(targets); return Task.CompletedTask; };
@@ -145,6 +146,31 @@ public class RepeatingRecordTests : LibraryTestContext
         var usage = Assert.Single(await Services.GetRequiredService<IConsumableDataService>().GetUsageAsync(Event, Sample('5', 44), id));
         Assert.Equal("2.5x15", usage.SelectedValues["spec"]);
         multi.WaitForAssertion(() => Assert.Contains("品牌：波科", multi.Markup));
+    }
+
+    [Fact]
+    public async Task Save_refuses_a_partly_filled_optional_consumable_and_passes_an_empty_one()
+    {
+        var multi = Multi(RenderIndex(SurgeryForm), Surgery);
+        await multi.InvokeAsync(() => Button(multi, "添加记录").Click());
+        TypeInDialog(28, "球囊扩张术");
+        var id = _service!.GetSubCardIdList(Surgery).Single();
+        await _dialogs.InvokeAsync(() => _service.SetQuestionValue(Question(27), new DateTime(2025, 3, 1), id));
+        var balloon = $"#question-{Sample('5', 44)}";
+        _dialogs.WaitForElement(balloon);
+        await _dialogs.InvokeAsync(() => Button(_dialogs, "波科").Click());
+        _dialogs.WaitForAssertion(() => Assert.Contains("2.5x15", _dialogs.Find(balloon).TextContent));
+
+        ClickInDialog("保存并创建记录");
+        _snackbars.WaitForAssertion(() => Assert.Contains("【主要球囊】请填写必填项：规格", _snackbars.Markup));
+        Assert.Empty(_saved);
+
+        // 取消品牌后草稿为空:非必填的耗材题不阻止保存
+        await _dialogs.InvokeAsync(() => Button(_dialogs, "波科").Click());
+        _dialogs.WaitForAssertion(() => Assert.DoesNotContain("2.5x15", _dialogs.Find(balloon).TextContent));
+        ClickInDialog("保存并创建记录");
+        multi.WaitForAssertion(() => Assert.Equal((Surgery, id), Assert.Single(_saved)));
+        Assert.Empty(await Services.GetRequiredService<IConsumableDataService>().GetUsageAsync(Event, Sample('5', 44), id));
     }
 
     [Fact]

@@ -1,8 +1,15 @@
 // Dorrinor.FormSetLib 表单辅助函数(ES 模块,由 Base.GetDorrinorFormHelpersModuleAsync 导入)
 
+// 取有盒子的元素:display: contents 的题目包装层本身不占位,改用它的第一个子元素
+function boxedElement(elementId) {
+    const element = document.getElementById(elementId);
+    if (element && getComputedStyle(element).display === 'contents') return element.firstElementChild;
+    return element;
+}
+
 // 滚动到必填题目;highlight 为 true 时短暂高亮该题
 export function scrollToRequiredQuestion(elementId, highlight) {
-    const element = document.getElementById(elementId);
+    const element = boxedElement(elementId);
     if (!element) return;
     element.scrollIntoView({ behavior: 'smooth', block: 'center' });
     if (highlight) {
@@ -14,7 +21,7 @@ export function scrollToRequiredQuestion(elementId, highlight) {
 
 // 滚动到指定元素
 export function scrollToElement(elementId) {
-    document.getElementById(elementId)?.scrollIntoView({ behavior: 'smooth', block: 'center' });
+    boxedElement(elementId)?.scrollIntoView({ behavior: 'smooth', block: 'center' });
 }
 
 // 让当前获得焦点的输入失去焦点(收起手机键盘/下拉)

@@ -1371,6 +1371,15 @@ public class DorrinorFormQuestionConsumable : Base.Base, IAsyncDisposable
 
         NormalizeRecordSelections(_editingRecord);
         var hasAnyValue = _editingRecord.SelectedValues.Any(v => !string.IsNullOrWhiteSpace(v.Value));
+        if (!hasAnyValue && allowEmpty)
+        {
+            // 空草稿：非必填题直接通过，必填题提示至少填写一个属性值
+            if (!Question.is_required)
+                return true;
+            inj_snackbar.Add($"【{Question.display_name}】请至少填写一个属性值", Severity.Warning);
+            return false;
+        }
+
         var visibleAttributes = GetVisibleEditingAttributes();
 
         _editingRequiredErrorCodes.Clear();
