@@ -11,8 +11,6 @@ public enum MultipleSourceMode
     RelatedForm,
     /// <summary>The card uses its own child cards and questions (no source elsewhere).</summary>
     Reference,
-    /// <summary><c>related_form_id</c> names a form whose questions are not in the given question list (outside the form set): the card falls back to its own structure.</summary>
-    FormReference,
 }
 
 public static class MultipleSourceModeResolver
@@ -25,9 +23,9 @@ public static class MultipleSourceModeResolver
     /// this: read-only display of the other card's records). Other card types may carry related_card_id for layout
     /// copying only, so it is ignored for them.</item>
     /// <item>else <c>related_form_id</c> set → <see cref="MultipleSourceMode.RelatedForm"/> when that form belongs to the
-    /// form set (some question of <paramref name="questions"/> has that form_id, or <paramref name="questions"/> is null),
-    /// otherwise <see cref="MultipleSourceMode.FormReference"/>. RelatedForm is what the edit content, DorrinorFormCardMulti
-    /// and the child-multiple summary panel test before they show the related form's root cards.</item>
+    /// form set (some question of <paramref name="questions"/> has that form_id, or <paramref name="questions"/> is null).
+    /// RelatedForm is what the edit content, DorrinorFormCardMulti and the child-multiple summary panel test before they
+    /// show the related form's root cards.</item>
     /// <item>else → <see cref="MultipleSourceMode.Reference"/>: the card's own children (GetSortedResultByCard).</item>
     /// </list>
     /// Callers only branch on RelatedForm (and, in DorrinorFormCardMultiViewDialog, on LinkedForm + related_form_id);
@@ -41,12 +39,9 @@ public static class MultipleSourceModeResolver
             && card.related_card_id is { } relatedCardId && relatedCardId != Guid.Empty)
             return MultipleSourceMode.LinkedForm;
 
-        if (card.related_form_id is { } relatedFormId && relatedFormId != Guid.Empty)
-        {
-            if (questions == null || questions.Any(q => q.form_id == relatedFormId))
-                return MultipleSourceMode.RelatedForm;
-            return MultipleSourceMode.FormReference;
-        }
+        if (card.related_form_id is { } relatedFormId && relatedFormId != Guid.Empty
+            && (questions == null || questions.Any(q => q.form_id == relatedFormId)))
+            return MultipleSourceMode.RelatedForm;
 
         return MultipleSourceMode.Reference;
     }

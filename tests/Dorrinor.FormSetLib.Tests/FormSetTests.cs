@@ -12,7 +12,7 @@ using MudBlazor;
 namespace Dorrinor.FormSetLib.Tests;
 
 /// <summary>
-/// 从宿主放置的 DorrinorFormSetIndex 开始填写示例事件(J4–J8、J11、J18、J22)
+/// 从宿主放置的 DorrinorFormSetIndex 开始填写示例事件
 /// </summary>
 public class FormSetTests : LibraryTestContext
 {
@@ -62,9 +62,9 @@ public class FormSetTests : LibraryTestContext
             Assert.Contains("人口学资料", pc.Markup);
         });
         Assert.Single(pc.FindComponents<DorrinorFormSetPC>());
-        // 系统管理员能看到调试信息:表单集 id 与表单中被规则隐藏的题目
+        // 系统管理员能看到调试信息:表单集 id 与表单中被规则隐藏的题目(吸烟详情卡片的两题与妊娠情况)
         Assert.Contains(Sample('2', 1).ToString(), pc.Markup);
-        Assert.Contains("隐藏题目", pc.Markup);
+        pc.WaitForAssertion(() => Assert.Contains("隐藏题目: 3", pc.FindAll(".mud-chip").Single(c => c.TextContent.Contains("隐藏题目")).TextContent));
 
         _service = null;
         var phone = RenderIndex(AdaptiveDeviceType.Phone, EventId);

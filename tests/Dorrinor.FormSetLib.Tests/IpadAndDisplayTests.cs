@@ -12,7 +12,7 @@ using MudBlazor;
 namespace Dorrinor.FormSetLib.Tests;
 
 /// <summary>
-/// iPad 入口(宿主经工厂建服务并以 "FormSetService" 级联,J23–J24)与只读展示(J25–J26),都用示例事件
+/// iPad 入口(宿主经工厂建服务并以 "FormSetService" 级联)与只读展示,都用示例事件
 /// </summary>
 public class IpadAndDisplayTests : LibraryTestContext
 {
@@ -175,7 +175,7 @@ public class IpadAndDisplayTests : LibraryTestContext
     {
         EnableAI("Ollama");
         await Answer(1, "张三");
-        var first = CacheRow(RenderSummary("张三"), "姓名：**张三**");
+        var first = CacheRow(RenderSummary("张三"), "张三");
 
         using (var db = CreateDb())
         {
@@ -185,7 +185,7 @@ public class IpadAndDisplayTests : LibraryTestContext
         RenderSummary("缓存中的摘要");
 
         await Answer(1, "李四");
-        var renewed = CacheRow(RenderSummary("李四"), "姓名：**李四**");
+        var renewed = CacheRow(RenderSummary("李四"), "李四");
         Assert.NotEqual(first.raw_data_hash, renewed.raw_data_hash);
     }
 

@@ -14,7 +14,7 @@ using MudBlazor;
 namespace Dorrinor.FormSetLib.Tests;
 
 /// <summary>
-/// 题型:文本、数值、选择、日期、文件、耗材及其选择器与对话框(J12–J17、J21、J22 的题目部分、J30–J32),
+/// 题型:文本、数值、选择、日期、文件、耗材及其选择器与对话框、题目上的管理员辅助信息,
 /// 都从宿主放置的 DorrinorFormSetIndex 渲染示例事件的题目。
 /// </summary>
 public class QuestionTypeTests : LibraryTestContext

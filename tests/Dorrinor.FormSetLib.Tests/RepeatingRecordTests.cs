@@ -10,7 +10,7 @@ using MudBlazor;
 namespace Dorrinor.FormSetLib.Tests;
 
 /// <summary>
-/// 复选卡片的记录:新增、编辑、查看、删除,关键题模式,冠脉热点面板,子复选汇总面板(J9、J10、J19、J20)
+/// 复选卡片的记录:新增、编辑、查看、删除,关键题模式,冠脉热点面板,子复选汇总面板
 /// </summary>
 public class RepeatingRecordTests : LibraryTestContext
 {

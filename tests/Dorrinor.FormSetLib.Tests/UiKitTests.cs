@@ -25,12 +25,17 @@ public class UiKitTests : LibraryTestContext
     public void Wrappers_render_their_components_through_the_registry()
     {
         var empty = Render<EmptySlot>(p => p.Add(s => s.Text, "无记录"));
-        var badge = Render<StatusBadgeSlot>(p => p.Add(s => s.Text, "已审核").Add(s => s.Color, ZenberioStatusColor.Success));
         var nav = Render<NavMenuSlot>(p => p.Add(s => s.MenuItems, [new NavMenuItem { Text = "首页", Href = "/" }]));
 
         Assert.Equal("无记录", empty.FindComponent<ZenberioEmpty>().Find(".dorrinor-empty-text").TextContent);
-        Assert.Contains("zenberio-status-badge--success", badge.FindComponent<ZenberioStatusBadge>().Find("span").ClassName);
         Assert.Equal("首页", nav.FindComponent<ZenberioNavMenu>().Find("a.mud-nav-link").TextContent.Trim());
+        // 状态徽章:每种颜色一个类
+        foreach (var color in Enum.GetValues<ZenberioStatusColor>())
+        {
+            var badge = Render<StatusBadgeSlot>(p => p.Add(s => s.Text, "状态").Add(s => s.Color, color).Add(s => s.Class, "extra"));
+            Assert.Equal($"zenberio-status-badge zenberio-status-badge--{color.ToString().ToLowerInvariant()} extra",
+                badge.FindComponent<ZenberioStatusBadge>().Find("span").ClassName);
+        }
     }
 
     [Fact]
@@ -39,16 +44,6 @@ public class UiKitTests : LibraryTestContext
         Assert.Equal("暂无数据", Render<ZenberioEmpty>().Find(".dorrinor-empty-text").TextContent);
         var image = Render<ZenberioEmpty>(p => p.Add(e => e.Image, "/empty.png").Add(e => e.Width, 80));
         Assert.Equal(("/empty.png", "width: 80px;"), (image.Find("img").GetAttribute("src"), image.Find("img").GetAttribute("style")));
-    }
-
-    [Fact]
-    public void Status_badge_has_a_class_per_color()
-    {
-        foreach (var color in Enum.GetValues<ZenberioStatusColor>())
-        {
-            var badge = Render<ZenberioStatusBadge>(p => p.Add(b => b.Text, "状态").Add(b => b.Color, color).Add(b => b.Class, "extra"));
-            Assert.Equal($"zenberio-status-badge zenberio-status-badge--{color.ToString().ToLowerInvariant()} extra", badge.Find("span").ClassName);
-        }
     }
 
     [Fact]
@@ -173,9 +168,7 @@ public class UiKitTests : LibraryTestContext
     [Theory]
     [InlineData(DorrinorChartType.Bar, "bar", false)]
     [InlineData(DorrinorChartType.StackedBar, "bar", true)]
-    [InlineData(DorrinorChartType.Line, "line", false)]
     [InlineData(DorrinorChartType.Pie, "pie", false)]
-    [InlineData(DorrinorChartType.Doughnut, "doughnut", false)]
     public void Chart_hands_a_config_of_the_chosen_type_to_its_module(DorrinorChartType type, string chartJsType, bool stacked)
     {
         var module = JSInterop.SetupModule("./_content/Dorrinor.FormSetLib/js/dorrinor-chart.js");

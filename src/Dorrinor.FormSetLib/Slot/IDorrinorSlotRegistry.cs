@@ -8,6 +8,4 @@ public interface IDorrinorSlotRegistry
     Type? Resolve(string slotName);
 
     void Register(string slotName, Type componentType);
-
-    IReadOnlyCollection<string> GetRegisteredSlots();
 }

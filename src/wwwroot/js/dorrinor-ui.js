@@ -109,10 +109,6 @@
             updateQueue.set(dropdownId, { parentItemId, leftOffset });
             requestAnimationFrame(processQueue);
         };
-        updateFunction.clearCache = function () {
-            updateQueue.clear();
-            isProcessing = false;
-        };
         return updateFunction;
     })();
 

@@ -28,12 +28,11 @@ public static class FormsetHelper
     }
 
     /// <summary>
-    /// <paramref name="type"/> 为 form_form_set 时返回该患者事件的表单集(含表单、卡片、题目),为 patient_event 时返回事件本身;
-    /// 事件不存在时 null。
+    /// <paramref name="type"/> 为 form_form_set 时返回该患者事件的表单集(含表单、卡片、题目);事件不存在时 null。
     /// </summary>
     public static async Task<object?> GetFormDataAsync(Type type, string patientEventId)
     {
-        if (type != typeof(form_form_set) && type != typeof(patient_event))
+        if (type != typeof(form_form_set))
             throw new NotSupportedException($"FormsetHelper 不支持的类型: {type.Name}");
         if (!Guid.TryParse(patientEventId, out var eventId))
             return null;
@@ -50,8 +49,6 @@ public static class FormsetHelper
             var patientEvent = await db.patient_event.AsNoTracking().FirstOrDefaultAsync(e => e.id == eventId);
             if (patientEvent == null)
                 continue;
-            if (type == typeof(patient_event))
-                return patientEvent;
             var formSet = await FormsetService.LoadFormSetAsync(db, patientEvent.form_set_id);
             if (formSet != null)
                 EventOfFormSet.AddOrUpdate(formSet, new StrongBox<Guid>(eventId));

@@ -25,9 +25,8 @@ public interface IStaticDataService
 }
 
 /// <summary>
-/// Register it as a singleton. The load starts on first use (so a host can create and seed the database first) or
-/// when the host calls <see cref="PreloadAsync"/>; <see cref="FormSetList"/> and <see cref="LinkerRules"/> wait for it,
-/// <see cref="IsPreloaded"/> does not. <c>PreloadAsync(reload: true)</c> reads the database again.
+/// Register it as a singleton. The load starts on first use (so a host can create and seed the database first);
+/// <see cref="FormSetList"/> and <see cref="LinkerRules"/> wait for it, <see cref="IsPreloaded"/> does not.
 /// </summary>
 public class StaticDataService : IStaticDataService
 {
@@ -74,17 +73,6 @@ public class StaticDataService : IStaticDataService
         {
             EnsureLoadStarted().GetAwaiter().GetResult();
             return _linkerRules;
-        }
-    }
-
-    /// <summary>Starts (or awaits) the load; with <paramref name="reload"/> reads the database again.</summary>
-    public Task PreloadAsync(bool reload = false)
-    {
-        lock (_gate)
-        {
-            if (reload && _loadTask is { IsCompleted: true })
-                _loadTask = Task.Run(LoadAsync);
-            return _loadTask ??= Task.Run(LoadAsync);
         }
     }
 

@@ -30,7 +30,7 @@ public class ImageHotspotWithOptions : ComponentBase
     /// <summary>点击下方选项时回调（参数为选项文字）</summary>
     [Parameter] public EventCallback<string> OnOptionClicked { get; set; }
 
-    /// <summary>点击图片热点（或未处理 OnOptionClicked 时点击选项）后的新选中集合</summary>
+    /// <summary>点击图片热点后的新选中集合</summary>
     [Parameter] public EventCallback<List<string>> OnSelectionChanged { get; set; }
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
@@ -89,29 +89,13 @@ public class ImageHotspotWithOptions : ComponentBase
     }
 
     /// <summary>
-    /// 选项点击：优先交给 OnOptionClicked；未绑定时按单选/多选规则计算新选中集合并回传
+    /// 选项点击：交给 OnOptionClicked
     /// </summary>
     private async Task HandleOptionClicked(string option)
     {
         if (IsReadOnly || DisabledIds?.Contains(option) == true) return;
 
-        if (OnOptionClicked.HasDelegate)
-        {
-            await OnOptionClicked.InvokeAsync(option);
-            return;
-        }
-
-        var selected = SelectedIds?.ToList() ?? new List<string>();
-        if (selected.Contains(option))
-        {
-            selected.Remove(option);
-        }
-        else
-        {
-            if (!IsMultiSelect) selected.Clear();
-            selected.Add(option);
-        }
-        await OnSelectionChanged.InvokeAsync(selected);
+        await OnOptionClicked.InvokeAsync(option);
     }
 
     private string? GetOptionTipHtml(string option)
