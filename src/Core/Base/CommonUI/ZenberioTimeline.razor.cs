@@ -181,11 +181,17 @@ public class ZenberioTimeline<TItem> : ComponentBase, IAsyncDisposable
                 builder.AddContent(43, DateGetter(item).ToString("yyyy/MM/dd"));
                 if (LabelGetter != null)
                 {
+                    builder.OpenElement(57, "span");
+                    builder.AddAttribute(58, "class", "dorrinor-timeline-label");
                     builder.AddContent(44, LabelGetter(item));
+                    builder.CloseElement();
                 }
                 if (SubLabelGetter != null)
                 {
+                    builder.OpenElement(59, "span");
+                    builder.AddAttribute(60, "class", "dorrinor-timeline-sublabel");
                     builder.AddContent(45, SubLabelGetter(item));
+                    builder.CloseElement();
                 }
                 builder.CloseElement();
 
