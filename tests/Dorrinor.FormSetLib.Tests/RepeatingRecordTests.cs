@@ -124,20 +124,28 @@ public class RepeatingRecordTests : LibraryTestContext
         Assert.Empty(_saved);
     }
 
-    [Fact]
-    public async Task Save_keeps_the_answers_and_the_dialog_consumable_and_raises_MultipleRecordSaved()
+    private static readonly string Balloon = $"#question-{Sample('5', 44)}";
+
+    /// <summary>在弹窗中新增一条手术记录(名称与日期),主要球囊只选品牌「波科」</summary>
+    private async Task<(IRenderedComponent<DorrinorFormCardMulti> Multi, Guid Id)> AddSurgeryWithBalloonBrandAsync(string name)
     {
         var multi = Multi(RenderIndex(SurgeryForm), Surgery);
         await multi.InvokeAsync(() => Button(multi, "添加记录").Click());
-        TypeInDialog(28, "支架植入术");
+        TypeInDialog(28, name);
         var id = _service!.GetSubCardIdList(Surgery).Single();
         await _dialogs.InvokeAsync(() => _service.SetQuestionValue(Question(27), new DateTime(2025, 3, 1), id));
-        // 单目录耗材在弹窗中只暂存,由弹窗的保存写入
-        var balloon = $"#question-{Sample('5', 44)}";
-        _dialogs.WaitForElement(balloon);
+        _dialogs.WaitForElement(Balloon);
         await _dialogs.InvokeAsync(() => Button(_dialogs, "波科").Click());
-        _dialogs.WaitForAssertion(() => Assert.Contains("2.5x15", _dialogs.Find(balloon).TextContent));
-        await _dialogs.InvokeAsync(() => _dialogs.Find(balloon).QuerySelectorAll("button").First(b => b.TextContent.Trim() == "2.5x15").Click());
+        _dialogs.WaitForAssertion(() => Assert.Contains("2.5x15", _dialogs.Find(Balloon).TextContent));
+        return (multi, id);
+    }
+
+    [Fact]
+    public async Task Save_keeps_the_answers_and_the_dialog_consumable_and_raises_MultipleRecordSaved()
+    {
+        // 单目录耗材在弹窗中只暂存,由弹窗的保存写入
+        var (multi, id) = await AddSurgeryWithBalloonBrandAsync("支架植入术");
+        await _dialogs.InvokeAsync(() => _dialogs.Find(Balloon).QuerySelectorAll("button").First(b => b.TextContent.Trim() == "2.5x15").Click());
 
         ClickInDialog("保存并创建记录");
         multi.WaitForAssertion(() => Assert.Equal((Surgery, id), Assert.Single(_saved)));
@@ -151,23 +159,14 @@ public class RepeatingRecordTests : LibraryTestContext
     [Fact]
     public async Task Save_refuses_a_partly_filled_optional_consumable_and_passes_an_empty_one()
     {
-        var multi = Multi(RenderIndex(SurgeryForm), Surgery);
-        await multi.InvokeAsync(() => Button(multi, "添加记录").Click());
-        TypeInDialog(28, "球囊扩张术");
-        var id = _service!.GetSubCardIdList(Surgery).Single();
-        await _dialogs.InvokeAsync(() => _service.SetQuestionValue(Question(27), new DateTime(2025, 3, 1), id));
-        var balloon = $"#question-{Sample('5', 44)}";
-        _dialogs.WaitForElement(balloon);
-        await _dialogs.InvokeAsync(() => Button(_dialogs, "波科").Click());
-        _dialogs.WaitForAssertion(() => Assert.Contains("2.5x15", _dialogs.Find(balloon).TextContent));
-
+        var (multi, id) = await AddSurgeryWithBalloonBrandAsync("球囊扩张术");
         ClickInDialog("保存并创建记录");
         _snackbars.WaitForAssertion(() => Assert.Contains("【主要球囊】请填写必填项：规格", _snackbars.Markup));
         Assert.Empty(_saved);
 
         // 取消品牌后草稿为空:非必填的耗材题不阻止保存
         await _dialogs.InvokeAsync(() => Button(_dialogs, "波科").Click());
-        _dialogs.WaitForAssertion(() => Assert.DoesNotContain("2.5x15", _dialogs.Find(balloon).TextContent));
+        _dialogs.WaitForAssertion(() => Assert.DoesNotContain("2.5x15", _dialogs.Find(Balloon).TextContent));
         ClickInDialog("保存并创建记录");
         multi.WaitForAssertion(() => Assert.Equal((Surgery, id), Assert.Single(_saved)));
         Assert.Empty(await Services.GetRequiredService<IConsumableDataService>().GetUsageAsync(Event, Sample('5', 44), id));
