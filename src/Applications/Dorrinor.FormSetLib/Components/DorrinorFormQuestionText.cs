@@ -160,19 +160,26 @@ namespace Dorrinor.FormSetLib.Components
             _debounceTimer.AutoReset = false;
             _debounceTimer.Elapsed += async (sender, e) =>
             {
-                await InvokeAsync(async () =>
+                try
                 {
-                    string err = ValidateInput(_localDisplayValue);
-                    if (string.IsNullOrEmpty(err))
+                    await InvokeAsync(async () =>
                     {
-                        var success = await SetQuestionValueSafeAsync(_localDisplayValue, SubCardId);
-                        if (success)
+                        string err = ValidateInput(_localDisplayValue);
+                        if (string.IsNullOrEmpty(err))
                         {
-                            _logger.LogWarning($"DorrinorFormQuestionText - {Question.display_name} - {Question.id} = {_localDisplayValue} 保存完成");
-                            FormSetService?.NotifyQuestionValueChanged();
-                        }
-                    };
-                });
+                            var success = await SetQuestionValueSafeAsync(_localDisplayValue, SubCardId);
+                            if (success)
+                            {
+                                _logger.LogWarning($"DorrinorFormQuestionText - {Question.display_name} - {Question.id} = {_localDisplayValue} 保存完成");
+                                FormSetService?.NotifyQuestionValueChanged();
+                            }
+                        };
+                    });
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, $"DorrinorFormQuestionText - {Question.display_name} - {Question.id} 保存题目答案失败");
+                }
             };
 
             try
@@ -369,7 +376,22 @@ namespace Dorrinor.FormSetLib.Components
         {
             await base.OnPageDisposedAsync();
 
+            bool pendingSave = _debounceTimer?.Enabled ?? false;
             _debounceTimer?.Dispose();
+            if (pendingSave && string.IsNullOrEmpty(ValidateInput(_localDisplayValue)))
+            {
+                try
+                {
+                    if (await SetQuestionValueSafeAsync(_localDisplayValue, SubCardId))
+                    {
+                        FormSetService?.NotifyQuestionValueChanged();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, $"DorrinorFormQuestionText - {Question.display_name} - {Question.id} 保存题目答案失败");
+                }
+            }
 
             _logger.LogInformation($"DorrinorFormQuestionText - {Question.display_name} - {Question.id} 销毁");
 
@@ -534,6 +556,7 @@ namespace Dorrinor.FormSetLib.Components
                     __builder.AddContent(64, Question.suffix_text);
                     __builder.CloseElement();
                 }
+                __builder.CloseElement();
                 __builder.CloseElement();
 
 
