@@ -875,6 +875,7 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
                 {
                     builder.OpenElement(52, "div");
                     builder.AddAttribute(53, "class", "value-editor");
+                    builder.AddEventStopPropagationAttribute(53, "onclick", true);
                     BuildValueEditor(builder);
                     builder.CloseElement();
                 }
@@ -1008,8 +1009,8 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
 
         private static void AddBoolItem(RenderTreeBuilder builder, int sequence, bool value, string text)
         {
-            builder.OpenComponent<MudSelectItem<bool>>(sequence);
-            builder.AddComponentParameter(sequence + 1, "Value", value);
+            builder.OpenComponent<MudSelectItem<bool?>>(sequence);
+            builder.AddComponentParameter(sequence + 1, "Value", (bool?)value);
             builder.AddComponentParameter(sequence + 2, "ChildContent", (RenderFragment)(content => content.AddContent(0, text)));
             builder.CloseComponent();
         }
