@@ -410,12 +410,13 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
         /// </summary>
         private void UpdateNextLogicalOperators(List<FilterNode> nodes)
         {
+            LogicalOperator? groupOperator = DetermineGroupLogicalOperator(nodes);
             for (int i = 0; i < nodes.Count; i++)
             {
                 if (i < nodes.Count - 1)
                 {
                     // 非最后一个节点
-                    nodes[i].NextLogicalOperator = LogicalOperator.AND;
+                    nodes[i].NextLogicalOperator = groupOperator;
                 }
                 else
                 {
