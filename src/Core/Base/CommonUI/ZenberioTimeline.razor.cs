@@ -80,6 +80,7 @@ public class ZenberioTimeline<TItem> : ComponentBase, IAsyncDisposable
     private DotNetObjectReference<ZenberioTimeline<TItem>>? _dotNetRef;
     [Inject] private IJSRuntime JS { get; set; } = null!;
     private bool _observersInitialized;
+    private HashSet<object> _observedKeys = new(); // 已注册观察者的 Key 集合
     private object? _selectedKey;
 
     #endregion
@@ -236,7 +237,11 @@ public class ZenberioTimeline<TItem> : ComponentBase, IAsyncDisposable
     protected override void OnParametersSet()
     {
         _sortedItems = Items?.OrderBy(DateGetter).ToList() ?? new List<TItem>();
-        _selectedKey = SelectedKey ?? (_sortedItems.Any() ? ItemKey(_sortedItems.First()) : null);
+        _selectedKey = SelectedKey
+            ?? (_selectedKey != null && _sortedItems.Any(i => Equals(ItemKey(i), _selectedKey))
+                ? _selectedKey
+                : (_sortedItems.Any() ? ItemKey(_sortedItems.First()) : null));
+        _observersInitialized = false;
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
@@ -260,12 +265,13 @@ public class ZenberioTimeline<TItem> : ComponentBase, IAsyncDisposable
             foreach (var item in _sortedItems)
             {
                 var key = ItemKey(item);
-                if (_loadedKeys.Contains(key)) continue;
+                if (_loadedKeys.Contains(key) || _observedKeys.Contains(key)) continue;
 
                 var elementId = $"dorrinor-tl-ph-{key}";
 
                 // 调用 JS 初始化 observer，绑定触发回调方法名 "OnItemVisible"
                 await JS.InvokeVoidAsync("DorrinorUI.observeElement", _dotNetRef, elementId, "OnItemVisible");
+                _observedKeys.Add(key);
             }
             _observersInitialized = true;
         }
