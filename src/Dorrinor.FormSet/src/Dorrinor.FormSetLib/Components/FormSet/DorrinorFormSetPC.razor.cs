@@ -255,7 +255,7 @@ public partial class DorrinorFormSetPC : Dorrinor.FormSetLib.Base.Base, IAsyncDi
             if (FormSet.form_form == null) return;
 
             List<Guid> formIds = FormSet.form_form
-                .Where(f => !f.is_hidden && _formDynamicVisibility.GetValueOrDefault(f.id, true))
+                .Where(f => !f.is_hidden)
                 .Select(f => f.id).ToList();
 
             // ✅ 使用新的数据库上下文
@@ -267,7 +267,7 @@ public partial class DorrinorFormSetPC : Dorrinor.FormSetLib.Base.Base, IAsyncDi
 
             // 检查每个表单的状态
             _formAuditStatuses.Clear();
-            foreach (var form in FormSet.form_form.Where(f => !f.is_hidden && _formDynamicVisibility.GetValueOrDefault(f.id, true)))
+            foreach (var form in FormSet.form_form.Where(f => !f.is_hidden))
             {
                 patient_event_form_audit_state? state = auditStates.FirstOrDefault(a => a.form_id == form.id);
                 _formAuditStatuses[form.id] = state?.audit_status ?? "待录入";
