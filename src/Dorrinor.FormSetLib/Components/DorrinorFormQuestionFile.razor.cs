@@ -564,7 +564,17 @@ public class DorrinorFormQuestionFile : Base, IAsyncDisposable
         _uploadedFiles.RemoveAt(index);
         var updatedFiles = new List<string>(_uploadedFiles);
 
-        bool success = await SetQuestionValueSafeAsync(updatedFiles, SubCardId);
+        bool success;
+        try
+        {
+            success = await SetQuestionValueSafeAsync(updatedFiles, SubCardId);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "文件移除失败: {FileName}", fileName);
+            inj_snackbar.Add("文件移除失败：" + ex.Message, Severity.Error);
+            success = false;
+        }
         if (success)
         {
             // 成功：保存状态
