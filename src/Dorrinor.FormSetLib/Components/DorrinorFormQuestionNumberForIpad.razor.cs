@@ -187,6 +187,8 @@ namespace Dorrinor.FormSetLib.Components
             _debounceTimer = new System.Timers.Timer(500) { AutoReset = false };
             _debounceTimer.Elapsed += async (sender, e) => // 双向绑定触发回调
             {
+                try
+                {
                 await InvokeAsync(async () =>
                 {
                     var validationError = ValidateInput(_localDisplayValue);
@@ -200,6 +202,11 @@ namespace Dorrinor.FormSetLib.Components
                         }
                     }
                 });
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, $"DorrinorFormQuestionNumber - {Question.display_name} - {Question.id} 保存失败");
+                }
             };
             // 读取题目的值
             var orgValue = ConvertToDecimal(FormSetService?.GetQuestionValue(Question, SubCardId)); // 先查一次，触发EfCoreAccessor的异步查询
