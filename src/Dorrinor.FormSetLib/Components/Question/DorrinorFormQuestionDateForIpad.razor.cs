@@ -226,6 +226,7 @@ public class  DorrinorFormQuestionDateForIpad : Dorrinor.FormSetLib.Base.Base, I
             var targetSubCardId = subCardId ?? SubCardId;
             if (triggerRules && !await ConfirmAnswerClearAsync(FormSetService, Question, value, targetSubCardId))
             {
+                _forceRenderOnce = true;
                 await InvokeAsync(StateHasChanged);
                 return false;
             }
