@@ -522,7 +522,8 @@ namespace Dorrinor.FormSetLib.Components.Question
             }
             else
             {
-                _uploadedFiles.Insert(index, fileName);
+                if (!_uploadedFiles.Contains(fileName))
+                    _uploadedFiles.Insert(Math.Min(index, _uploadedFiles.Count), fileName);
             }
 
             StateHasChanged();
