@@ -326,7 +326,10 @@ namespace Dorrinor.FormSetLib.Components.Question
             else
             {
                 // 操作失败（撤销或异常），恢复文件列表，避免界面与表单不一致
-                _uploadedFiles.Insert(index, fileName);
+                if (!_uploadedFiles.Contains(fileName))
+                {
+                    _uploadedFiles.Insert(index, fileName);
+                }
             }
 
             StateHasChanged();
