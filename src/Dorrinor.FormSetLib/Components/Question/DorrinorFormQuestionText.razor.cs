@@ -396,6 +396,8 @@ namespace Dorrinor.FormSetLib.Components.Question
            };
            _debounceTimer.Elapsed += async (sender, e) =>
            {
+               try
+               {
                await InvokeAsync(async () =>
                {
                    // 防抖结束后保存数据
@@ -411,6 +413,11 @@ namespace Dorrinor.FormSetLib.Components.Question
                        }
                    }
                });
+               }
+               catch (Exception ex)
+               {
+                   _logger.LogError(ex, $"DorrinorFormQuestionText - {Question.display_name} - {Question.id} 防抖保存失败");
+               }
            };
 
            // 读取当前答案并填充显示值
@@ -669,7 +676,7 @@ namespace Dorrinor.FormSetLib.Components.Question
                {
                    _debounceTimer?.Stop();
                    _localDisplayValue = FormSetService.GetQuestionValue(Question, targetSubCardId) as string ?? string.Empty;
-                   _previousValue = _localDisplayValue;
+                   _previousValue = null;
                    ValidateInput(_localDisplayValue);
                    await InvokeAsync(StateHasChanged);
                    return false;
