@@ -299,6 +299,7 @@ public partial class DorrinorFormCardMulti : Base.Base, IAsyncDisposable
 		}
 
 		Guid? newSubCardId = null;
+		bool saved = false;
 		try
 		{
 			var pendingRecords = new Dictionary<(Guid CardId, Guid SubCardId), PendingMultipleRecord>();
@@ -358,7 +359,7 @@ public partial class DorrinorFormCardMulti : Base.Base, IAsyncDisposable
 				parameters,
 				new DialogOptions { MaxWidth = MaxWidth.False, CloseOnEscapeKey = false });
 			var result = await dialog.Result;
-			bool saved = result != null && !result.Canceled;
+			saved = result != null && !result.Canceled;
 
 			if (saved)
 			{
@@ -393,7 +394,7 @@ public partial class DorrinorFormCardMulti : Base.Base, IAsyncDisposable
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, "打开新增弹窗失败");
-			if (newSubCardId.HasValue)
+			if (newSubCardId.HasValue && !saved)
 			{
 				try
 				{
