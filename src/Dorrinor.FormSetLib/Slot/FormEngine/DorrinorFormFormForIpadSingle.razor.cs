@@ -444,11 +444,14 @@ public class DorrinorFormFormForIpadSingle : Base.Base, IAsyncDisposable
         var sortedNodes = new List<object>();
 
         var currentNode = FindFirstNode(nodeDict.Values);
-        while (currentNode != null)
+        while (currentNode != null && !sortedNodes.Contains(currentNode))
         {
             sortedNodes.Add(currentNode);
             currentNode = GetNextNode(currentNode, nodeDict);
         }
+
+        // 添加任何未排序的节点
+        sortedNodes.AddRange(nodeDict.Values.Where(n => !sortedNodes.Contains(n)).ToList());
 
         return sortedNodes;
     }
