@@ -65,6 +65,7 @@ public class DorrinorFormQuestionNumber : Base, IAsyncDisposable
     private bool? _previousVisibility;
     private Guid _previousQuestionId;
     private Guid? _previousSubCardId;
+    private bool? _previousDisabled;
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
@@ -210,6 +211,8 @@ public class DorrinorFormQuestionNumber : Base, IAsyncDisposable
         _debounceTimer = new Timer(500) { AutoReset = false }; // 500ms 防抖
         _debounceTimer.Elapsed += async (sender, e) =>
         {
+            try
+            {
             await InvokeAsync(async () =>
             {
                 // ✅ 非法值不保存
@@ -225,6 +228,11 @@ public class DorrinorFormQuestionNumber : Base, IAsyncDisposable
                     }
                 }
             });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "DorrinorFormQuestionNumber - {DisplayName} - {Id} 防抖保存失败", Question?.display_name, Question?.id);
+            }
         };
 
         // ✅ 只在初始化时设置一次默认值，避免在 ShouldRender 中重复设置
@@ -292,6 +300,7 @@ public class DorrinorFormQuestionNumber : Base, IAsyncDisposable
         // 检查关键状态（在方法开头取当前值，供后续比较与保存）
         var currentValue = _localDisplayValue;
         var currentVisibility = QuestionDisplayStatus;
+        bool currentDisabled = Question!.is_disabled == true || IsReadOnly;
 
         // 检查题目是否变化（题目ID、SubCardId）
         bool hasQuestionChanged = _previousQuestionId != Question!.id ||
@@ -304,11 +313,13 @@ public class DorrinorFormQuestionNumber : Base, IAsyncDisposable
             _previousSubCardId = SubCardId;
             _previousValue = currentValue;
             _previousVisibility = currentVisibility;
+            _previousDisabled = currentDisabled;
             return true;
         }
 
         // 检查值是否变化
         bool valueChanged = !Equals(_previousValue, currentValue);
+        bool disabledChanged = _previousDisabled != currentDisabled;
 
         // 单独检查可见性变化（用于隐藏后清值，但不影响其他判断）
         bool visibilityChanged = _previousVisibility != currentVisibility;
@@ -326,12 +337,13 @@ public class DorrinorFormQuestionNumber : Base, IAsyncDisposable
             });
         }
 
-        var result = valueChanged || visibilityChanged;
+        var result = valueChanged || visibilityChanged || disabledChanged;
 
         if (result)
         {
             // 更新记录的值
             _previousValue = currentValue;
+            _previousDisabled = currentDisabled;
             _previousVisibility = currentVisibility;
         }
 
@@ -395,7 +407,10 @@ public class DorrinorFormQuestionNumber : Base, IAsyncDisposable
     protected override async Task OnPageDisposedAsync()
     {
         await base.OnPageDisposedAsync();
+        bool pending = _debounceTimer?.Enabled ?? false;
         _debounceTimer?.Dispose();
+        if (pending && string.IsNullOrEmpty(ValidateInput(_localDisplayValue)) && await SetQuestionValueSafeAsync(_localDisplayValue, SubCardId))
+            FormSetService?.NotifyQuestionValueChanged();
         _logger.LogInformation("DorrinorFormQuestionNumber - {DisplayName} - {Id} 销毁", Question!.display_name, Question.id);
         if (FormSetService != null)
         {
