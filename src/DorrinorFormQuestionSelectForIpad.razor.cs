@@ -460,7 +460,7 @@ public class DorrinorFormQuestionSelectForIpad : Base, IAsyncDisposable
         }
 
         var (nagetiveTerms, selectedNagetiveTerms, hasSelectedNagetiveTerm, hasSelections) = GetNagetiveTermsInfo();
-        BootblazorOptions = Question.select_sorted_option_subset?.Select(option => new SelectedItem
+        BootblazorOptions = Question.select_sorted_option_subset?.Where(option => IsOptionVisible(option)).Select(option => new SelectedItem
         {
             Text = option,
             Value = option,
@@ -672,7 +672,7 @@ public class DorrinorFormQuestionSelectForIpad : Base, IAsyncDisposable
             _selectedSet.Clear();
             foreach (var option in Options)
             {
-                if (!IsOptionDisabled(option))
+                if (!(Question.select_no_others_allowed?.Contains(option) ?? false))
                 {
                     _selectedSet.Add(option);
                 }
