@@ -32,6 +32,7 @@ public partial class ZenberioTimeline<TItem> : ComponentBase, IAsyncDisposable
     private ElementReference _detailContainer;
     private List<TItem> _sortedItems = new();
     private HashSet<object> _loadedKeys = new();
+    private HashSet<object> _observedKeys = new();
     private DotNetObjectReference<ZenberioTimeline<TItem>>? _dotNetRef;
     private bool _observersInitialized;
     private object? _selectedKey;
@@ -39,7 +40,11 @@ public partial class ZenberioTimeline<TItem> : ComponentBase, IAsyncDisposable
     protected override void OnParametersSet()
     {
         _sortedItems = Items?.OrderBy(DateGetter!).ToList() ?? new List<TItem>();
-        _selectedKey = SelectedKey ?? (_sortedItems.Any() ? ItemKey!(_sortedItems.First()) : null);
+        _selectedKey = SelectedKey
+            ?? (_selectedKey != null && _sortedItems.Any(i => Equals(ItemKey!(i), _selectedKey))
+                ? _selectedKey
+                : (_sortedItems.Any() ? ItemKey!(_sortedItems.First()) : null));
+        _observersInitialized = false;
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
@@ -61,10 +66,11 @@ public partial class ZenberioTimeline<TItem> : ComponentBase, IAsyncDisposable
             foreach (var item in _sortedItems)
             {
                 var key = ItemKey!(item);
-                if (!_loadedKeys.Contains(key))
+                if (!_loadedKeys.Contains(key) && !_observedKeys.Contains(key))
                 {
                     var elementId = $"dorrinor-tl-ph-{key}";
                     await JS.InvokeVoidAsync("DorrinorUI.observeElement", _dotNetRef, elementId, nameof(OnItemVisible));
+                    _observedKeys.Add(key);
                 }
             }
 
