@@ -310,10 +310,10 @@ public class DorrinorFormFormForIpad : Base.Base, IAsyncDisposable
     private bool ValidateNumberValue(object value)
     {
         if (value == null) return false;
-        if (value is decimal decimalValue)
-            return decimalValue != 0;
-        if (decimal.TryParse(value.ToString(), out var parsedValue))
-            return parsedValue != 0;
+        if (value is decimal)
+            return true;
+        if (decimal.TryParse(value.ToString(), out _))
+            return true;
         return false;
     }
 
