@@ -93,6 +93,7 @@ public class DorrinorFormQuestionNumberForIpad : Base.Base, IAsyncDisposable
     private bool? _previousVisibility;
     private Guid _previousQuestionId;
     private Guid? _previousSubCardId;
+    private bool? _previousDisabled;
     private bool IsTimeDisplay =>
         string.Equals(Question.display_component, "number-time", StringComparison.OrdinalIgnoreCase);
 
@@ -333,22 +334,30 @@ public class DorrinorFormQuestionNumberForIpad : Base.Base, IAsyncDisposable
         _debounceTimer = new System.Timers.Timer(500) { AutoReset = false };
         _debounceTimer.Elapsed += async (sender, e) =>
         {
-            await InvokeAsync(async () =>
+            try
             {
-                // 验证通过或值已清空时保存
-                var errorText = ValidateInput(_localDisplayValue);
-                if (string.IsNullOrEmpty(errorText) || _localDisplayValue is null)
+                await InvokeAsync(async () =>
                 {
-                    bool success = await SetQuestionValueSafeAsync(_localDisplayValue, SubCardId, true);
-                    if (success)
+                    // 验证通过或值已清空时保存
+                    var errorText = ValidateInput(_localDisplayValue);
+                    if (string.IsNullOrEmpty(errorText) || _localDisplayValue is null)
                     {
-                        _logger.LogWarning("DorrinorFormQuestionNumber - {QuestionDisplayName} - {QuestionId} = {Value} 保存完成",
-                            Question.display_name, Question.id, _localDisplayValue);
-                        // 通知其他组件值已变更
-                        FormSetService?.NotifyQuestionValueChanged();
+                        bool success = await SetQuestionValueSafeAsync(_localDisplayValue, SubCardId, true);
+                        if (success)
+                        {
+                            _logger.LogWarning("DorrinorFormQuestionNumber - {QuestionDisplayName} - {QuestionId} = {Value} 保存完成",
+                                Question.display_name, Question.id, _localDisplayValue);
+                            // 通知其他组件值已变更
+                            FormSetService?.NotifyQuestionValueChanged();
+                        }
                     }
-                }
-            });
+                });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "DorrinorFormQuestionNumber - {QuestionDisplayName} - {QuestionId} 保存失败",
+                    Question.display_name, Question.id);
+            }
         };
 
         // 初始化值
@@ -401,22 +410,26 @@ public class DorrinorFormQuestionNumberForIpad : Base.Base, IAsyncDisposable
     {
         var currentValue = _localDisplayValue;
         var currentVisibility = QuestionDisplayStatus;
+        var currentDisabled = Question.is_disabled || IsReadOnly;
         if (Question.id != _previousQuestionId || SubCardId != _previousSubCardId)
         {
             _previousQuestionId = Question.id;
             _previousSubCardId = SubCardId;
             _previousValue = currentValue;
             _previousVisibility = currentVisibility;
+            _previousDisabled = currentDisabled;
             return true;
         }
 
         bool contentChanged = !Equals(_previousValue, currentValue);
         bool visibilityChanged = _previousVisibility != currentVisibility;
+        bool disabledChanged = _previousDisabled != currentDisabled;
 
-        if (contentChanged || visibilityChanged)
+        if (contentChanged || visibilityChanged || disabledChanged)
         {
             _previousValue = currentValue;
             _previousVisibility = currentVisibility;
+            _previousDisabled = currentDisabled;
             return true;
         }
 
