@@ -72,6 +72,8 @@ public partial class DorrinorFormQuestionTextForIpad : Base, IAsyncDisposable
         _debounceTimer = new System.Timers.Timer(500) { AutoReset = false };
         _debounceTimer.Elapsed += async (sender, e) =>
         {
+            try
+            {
             await InvokeAsync(async () =>
             {
                 var error = ValidateInput(_localDisplayValue);
@@ -88,6 +90,12 @@ public partial class DorrinorFormQuestionTextForIpad : Base, IAsyncDisposable
                     }
                 }
             });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex,
+                    $"DorrinorFormQuestionText - {Question?.display_name} - {Question?.id} 保存失败");
+            }
         };
 
         // 初始化本地显示值
@@ -134,6 +142,13 @@ public partial class DorrinorFormQuestionTextForIpad : Base, IAsyncDisposable
         if (questionChanged)
         {
             // 题目或SubCardId发生变化，更新状态并重新渲染
+            if (_previousQuestionId != Guid.Empty)
+            {
+                _localDisplayValue = FormSetService?.GetQuestionValue(Question, SubCardId) as string ?? string.Empty;
+                currentValue = _localDisplayValue;
+                ValidateInput(_localDisplayValue);
+            }
+
             _previousQuestionId = Question?.id ?? Guid.Empty;
             _previousSubCardId = SubCardId;
             _previousValue = currentValue;
