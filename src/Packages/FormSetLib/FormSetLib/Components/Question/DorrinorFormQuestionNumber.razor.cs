@@ -32,6 +32,7 @@ public class DorrinorFormQuestionNumber : Base.Base, IAsyncDisposable
     private bool? _previousVisibility;
     private Guid _previousQuestionId;
     private Guid? _previousSubCardId;
+    private bool? _previousDisabled;
 
     private const string CheckCircleIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm-2 15-5-5 1.41-1.41L10 14.17l7.59-7.59L19 8l-9 9z\"/>";
 
@@ -331,6 +332,8 @@ public class DorrinorFormQuestionNumber : Base.Base, IAsyncDisposable
         };
         _debounceTimer.Elapsed += async (sender, e) =>
         {
+            try
+            {
             await InvokeAsync(async () => {
                 // Call safe setter
                 // Validate input
@@ -345,6 +348,12 @@ public class DorrinorFormQuestionNumber : Base.Base, IAsyncDisposable
                     }
                 }
             });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, $"DorrinorFormQuestionNumber - {Question.display_name} - {Question.id} 保存失败");
+                inj_snackbar.Add("保存失败，请稍后重试", Severity.Error);
+            }
         };
 
         // Sync initial value to local
@@ -424,6 +433,7 @@ public class DorrinorFormQuestionNumber : Base.Base, IAsyncDisposable
     {
         var currentValue = _localDisplayValue;
         var currentVisibility = QuestionDisplayStatus;
+        var currentDisabled = Question.is_disabled || IsReadOnly;
 
         // 检测重置或切换（关键：必须重渲染以解绑旧引用）
         if (Question.id != _previousQuestionId || SubCardId != _previousSubCardId)
@@ -432,17 +442,20 @@ public class DorrinorFormQuestionNumber : Base.Base, IAsyncDisposable
             _previousSubCardId = SubCardId;
             _previousValue = currentValue;
             _previousVisibility = currentVisibility;
+            _previousDisabled = currentDisabled;
             return true;
         }
 
         // 原有检测
         var valueChanged = !Equals(_previousValue, currentValue);
         var visibilityChanged = _previousVisibility != currentVisibility;
+        var disabledChanged = _previousDisabled != currentDisabled;
 
-        if (valueChanged || visibilityChanged)
+        if (valueChanged || visibilityChanged || disabledChanged)
         {
             _previousValue = currentValue;
             _previousVisibility = currentVisibility;
+            _previousDisabled = currentDisabled;
             return true;
         }
         return false;
