@@ -343,6 +343,7 @@ public class DorrinorFormQuestionDate : Base.Base, IAsyncDisposable
                 bool confirmed = await ConfirmAnswerClearAsync(FormSetService, Question!, value, targetSubCardId);
                 if (!confirmed)
                 {
+                    _forceRenderOnce = true;
                     await InvokeAsync(StateHasChanged); // 恢复输入框显示
                     return false;
                 }
