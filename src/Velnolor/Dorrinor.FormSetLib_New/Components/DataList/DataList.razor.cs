@@ -349,6 +349,11 @@ namespace Dorrinor.FormSetLib.Components.DataList
             {
                 await DisposeObserverAsync();
             }
+            else if (Items?.Any() != true && _observerInitialized)
+            {
+                await DisposeObserverAsync();
+                _observerInitialized = false;
+            }
         }
 
         private async Task SetupObserverAsync()
