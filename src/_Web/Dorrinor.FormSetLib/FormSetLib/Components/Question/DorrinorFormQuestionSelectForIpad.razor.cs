@@ -968,7 +968,7 @@ public class DorrinorFormQuestionSelectForIpad : Base.Base, IAsyncDisposable
     /// </summary>
     private async Task HandleRadioMouseDown(string option, MouseEventArgs e)
     {
-        if (IsReadOnly) return;
+        if (IsReadOnly || IsOptionDisabled(option)) return;
 
         // 先移除当前焦点元素，防止浏览器级联滚动（Firefox需要此步骤）
         // 使用 blurActiveElement 只移除焦点，不会触发 keydown 来改变选择
