@@ -494,7 +494,7 @@ namespace Dorrinor.FormSetLib.Components.Question
                     {
                         _debounceTimer?.Stop();
                         _localDisplayValue = FormSetService.GetQuestionValue(Question, targetSubCardId) as string ?? string.Empty;
-                        _previousValue = _localDisplayValue;
+                        _previousValue = null;
                         ValidateInput(_localDisplayValue);
                         await InvokeAsync(StateHasChanged);
                         return false;
