@@ -788,12 +788,12 @@ public class DorrinorFormFormForIpadSingle : Base.Base, IAsyncDisposable
     {
         if (value == null) return false;
 
-        if (value is decimal decimalValue)
+        if (value is decimal)
         {
-            return decimalValue != 0;
+            return true;
         }
 
-        return decimal.TryParse(value.ToString(), out var parsedDecimal) && parsedDecimal != 0;
+        return decimal.TryParse(value.ToString(), out _);
     }
 
     /// <summary>
