@@ -470,7 +470,7 @@ public partial class DorrinorFormQuestionSelect : Dorrinor.FormSetLib.Base.Base,
 
     private async Task HandleRadioMouseDown(string option, MouseEventArgs e)
     {
-        if (IsReadOnly) return;
+        if (IsReadOnly || IsOptionDisabled(option)) return;
         try
         {
             var dorrinorFormHelpersModule = await GetDorrinorFormHelpersModuleAsync();
