@@ -661,7 +661,7 @@ public partial class DorrinorFormQuestionSelect : Dorrinor.FormSetLib.Base.Base,
             _selectedSet.Clear();
             foreach (var option in Options)
             {
-                if (!IsOptionDisabled(option))
+                if (!IsOptionDisabled(option) && !(Question.select_no_others_allowed?.Contains(option) ?? false))
                 {
                     _selectedSet.Add(option);
                 }

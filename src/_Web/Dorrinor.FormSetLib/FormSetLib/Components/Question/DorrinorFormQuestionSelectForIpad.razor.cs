@@ -1050,7 +1050,7 @@ public class DorrinorFormQuestionSelectForIpad : Base.Base, IAsyncDisposable
             _selectedSet.Clear();
             foreach (var option in Options)
             {
-                if (!IsOptionDisabled(option))
+                if (!IsOptionDisabled(option) && !(Question.select_no_others_allowed?.Contains(option) ?? false))
                 {
                     _selectedSet.Add(option);
                 }
