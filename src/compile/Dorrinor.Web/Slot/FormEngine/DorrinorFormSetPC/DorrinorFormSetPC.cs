@@ -754,7 +754,7 @@ namespace Dorrinor.FormSetLib.Slot.FormEngine
             {
                 if (FormSet.form_form == null) return;
 
-                var formIds = FormSet.form_form.Where(f => !f.is_hidden && _formDynamicVisibility.GetValueOrDefault(f.id, true)).Select(f => f.id).ToList();
+                var formIds = FormSet.form_form.Where(f => !f.is_hidden).Select(f => f.id).ToList();
 
                 await using var dbContext = await ContextFactory.CreateDbContextAsync();
 
@@ -764,7 +764,7 @@ namespace Dorrinor.FormSetLib.Slot.FormEngine
 
                 _formAuditStatuses.Clear();
 
-                foreach (var form in FormSet.form_form.Where(f => !f.is_hidden && _formDynamicVisibility.GetValueOrDefault(f.id, true)).ToList())
+                foreach (var form in FormSet.form_form.Where(f => !f.is_hidden).ToList())
                 {
                     var audit = auditStates.FirstOrDefault(a => a.form_id == form.id);
                     _formAuditStatuses[form.id] = audit?.audit_status ?? STATUS_PENDING_ENTRY;
