@@ -239,6 +239,11 @@ public class ZenberioDataList<TItem> : ComponentBase, IAsyncDisposable
             // 如果没有更多数据了，清理 observer
             await DisposeObserverAsync();
         }
+        else if (Items?.Any() != true && _observerInitialized)
+        {
+            // 列表清空时哨兵元素已移除，清理 observer，数据再到时重新观察
+            await DisposeObserverAsync();
+        }
     }
     
     private async Task SetupObserverAsync()
