@@ -260,19 +260,26 @@ namespace Dorrinor.FormSetLib.Components.Question
             _debounceTimer = new System.Timers.Timer(500) { AutoReset = false };
             _debounceTimer.Elapsed += async (sender, e) =>
             {
-                await InvokeAsync(async () =>
+                try
                 {
-                    var validationResult = ValidateInput(_localDisplayValue);
-                    if (string.IsNullOrEmpty(validationResult) || string.IsNullOrEmpty(_localDisplayValue))
+                    await InvokeAsync(async () =>
                     {
-                        var saved = await SetQuestionValueSafeAsync(_localDisplayValue, SubCardId);
-                        if (saved)
+                        var validationResult = ValidateInput(_localDisplayValue);
+                        if (string.IsNullOrEmpty(validationResult) || string.IsNullOrEmpty(_localDisplayValue))
                         {
-                            _logger.LogWarning($"DorrinorFormQuestionText - {Question.display_name} - {Question.id} = {_localDisplayValue} 保存完成");
-                            FormSetService?.NotifyQuestionValueChanged();
+                            var saved = await SetQuestionValueSafeAsync(_localDisplayValue, SubCardId);
+                            if (saved)
+                            {
+                                _logger.LogWarning($"DorrinorFormQuestionText - {Question.display_name} - {Question.id} = {_localDisplayValue} 保存完成");
+                                FormSetService?.NotifyQuestionValueChanged();
+                            }
                         }
-                    }
-                });
+                    });
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, $"DorrinorFormQuestionText - {Question.display_name} - {Question.id} 防抖保存失败");
+                }
             };
 
             // 从FormSetService获取最新值
