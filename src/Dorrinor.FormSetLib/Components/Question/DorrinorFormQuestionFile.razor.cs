@@ -500,7 +500,17 @@ namespace Dorrinor.FormSetLib.Components.Question
 
             _uploadedFiles.RemoveAt(index);
             var updatedFiles = new List<string>(_uploadedFiles);
-            var success = await SetQuestionValueSafeAsync(updatedFiles, SubCardId);
+            bool success;
+            try
+            {
+                success = await SetQuestionValueSafeAsync(updatedFiles, SubCardId);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "文件移除失败: {FileName}", fileName);
+                inj_snackbar.Add("文件移除失败：" + ex.Message, Severity.Error);
+                success = false;
+            }
             if (success)
             {
                 _uploadedFiles = updatedFiles;

@@ -295,7 +295,17 @@ namespace Dorrinor.FormSetLib.Components.Question
 
             // 一键解决：完全委托给 SetQuestionValueSafeAsync 方法处理确认和撤销逻辑
             // 返回值已经明确区分成功和失败情况
-            bool success = await SetQuestionValueSafeAsync(updatedFiles, SubCardId);
+            bool success;
+            try
+            {
+                success = await SetQuestionValueSafeAsync(updatedFiles, SubCardId);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "文件移除失败: {FileName}", fileName);
+                inj_snackbar.Add("文件移除失败：" + ex.Message, Severity.Error);
+                success = false;
+            }
             
             // 根据操作结果处理文件列表
             if (success)
