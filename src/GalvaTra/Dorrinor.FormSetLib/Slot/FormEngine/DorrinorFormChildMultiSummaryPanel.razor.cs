@@ -384,7 +384,7 @@ public partial class DorrinorFormChildMultiSummaryPanel : Dorrinor.FormSetLib.Ba
         {
             _logger.LogError(ex, "新增子复选目录记录失败: ParentCardId={ParentCardId}, ChildCardId={ChildCardId}",
                              ParentCard.id, childCard.id);
-            if (newSubCardId.HasValue)
+            if (newSubCardId.HasValue && !saved)
             {
                 try
                 {
