@@ -36,6 +36,7 @@ public class FormSetTests : LibraryTestContext
         var index = Render<CascadingValue<bool>>(p => p
             .Add(c => c.Name, "HasEntryPermission").Add(c => c.Value, true)
             .AddChildContent<DorrinorFormSetIndex>(i => i
+                .AddCascadingValue("HasCheckPermission", true)
                 .Add(x => x.Patient_event_id, eventId)
                 .Add(x => x.AdaptiveDeviceType, device)
                 .Add(x => x.OnFormSetServiceChanged, (IFormsetService s) => _service = s)
@@ -93,7 +94,7 @@ public class FormSetTests : LibraryTestContext
     }
 
     [Fact]
-    public async Task Submit_is_blocked_by_an_empty_required_question_then_moves_the_event_to_pending_review()
+    public async Task Submit_is_blocked_by_an_empty_required_question_then_moves_the_event_to_pending_review_and_approval_locks_it()
     {
         var pc = RenderIndex(AdaptiveDeviceType.PC, EventId);
         IElement SubmitButton() => pc.FindAll("button").First(b => b.TextContent.Trim() == "提交");
@@ -112,6 +113,12 @@ public class FormSetTests : LibraryTestContext
         _dialogs!.WaitForAssertion(() => Assert.Contains("确定要提交此表单吗", _dialogs.Markup));
         await _dialogs!.InvokeAsync(() => _dialogs.FindAll("button").First(b => b.TextContent.Trim() == "确定").Click());
         pc.WaitForAssertion(() => Assert.Equal("待审核", EventStatus()));
+
+        // 没有高级审查权限的审核员通过后,事件只读:数值题的输入框也随之禁用
+        await pc.InvokeAsync(() => pc.FindAll("button").First(b => b.TextContent.Trim() == "审核通过").Click());
+        _dialogs!.WaitForAssertion(() => Assert.Contains("确定要通过此表单的审核吗", _dialogs.Markup));
+        await _dialogs.InvokeAsync(() => _dialogs.FindAll("button").First(b => b.TextContent.Trim() == "确定").Click());
+        pc.WaitForAssertion(() => Assert.True(pc.Find($"#question-{Sample('5', 3)} input").HasAttribute("disabled")));
     }
 
     [Fact]
