@@ -64,6 +64,7 @@ public class IpadAndDisplayTests : LibraryTestContext
     public async Task Ipad_form_renders_only_the_target_card_and_submits_once_the_required_questions_are_answered()
     {
         var helpers = JSInterop.SetupModule("./_content/Dorrinor.FormSetLib/js/dorrinor-form-helpers.js");
+        Question(3).is_required = true; // 身高:必填的数值题,0 也是答案
         var submitted = 0;
         var cut = RenderIpad<DorrinorFormFormForIpad>(1, () => submitted++);
         cut.WaitForElement($"#question-{Sample('5', 1)} input");
@@ -78,6 +79,7 @@ public class IpadAndDisplayTests : LibraryTestContext
         TypeText(cut, 1, "张三");
         cut.FindAll($"#question-{Sample('5', 6)} label").First(l => l.TextContent.Contains('男')).Closest("div[blazor\\:onmousedown]")!.MouseDown();
         await cut.InvokeAsync(() => Answer(5, new DateTime(1980, 5, 1)));
+        await cut.InvokeAsync(() => Answer(3, 0m));
         Button(cut, "提交").Click();
         cut.WaitForAssertion(() => Assert.Equal(1, submitted));
 
@@ -88,7 +90,7 @@ public class IpadAndDisplayTests : LibraryTestContext
     }
 
     [Fact]
-    public void Wizard_next_refuses_an_empty_required_question_and_moves_on_after_an_answer()
+    public async Task Wizard_next_refuses_an_empty_required_question_and_moves_on_after_an_answer()
     {
         var cut = RenderIpad<DorrinorFormFormForIpadSingle>(1, () => { });
         string Progress() => cut.Find(".progress-text").TextContent.Trim();
@@ -107,6 +109,15 @@ public class IpadAndDisplayTests : LibraryTestContext
         Button(cut, "返回上一题").Click();
         cut.WaitForAssertion(() => Assert.StartsWith("第 1 题", Progress()));
         Assert.Equal("张三", cut.Find($"#question-{Sample('5', 1)} input").GetAttribute("value"));
+
+        // 必填的数值题(身高)答 0 也算已答
+        Question(3).is_required = true;
+        await cut.InvokeAsync(() => Answer(3, 0m));
+        foreach (var next in new[] { "第 2 题", "第 3 题", "第 4 题" })
+        {
+            Button(cut, "下一步").Click();
+            cut.WaitForAssertion(() => Assert.StartsWith(next, Progress()));
+        }
     }
 
     [Fact]
