@@ -54,6 +54,12 @@ public class AdvancedSearchTests : LibraryTestContext
         // 组内的连接符不受根层切换影响
         Assert.Equal([LogicalOperator.AND, null], group.Filters.Select(f => f.NextLogicalOperator));
         Assert.All(group.Filters, f => Assert.IsType<Condition>(f));
+
+        // 删除一项后,同级其余的连接符仍为 or
+        await cut.Find(".conditions-container > .list-end-buttons .add-condition-btn").ClickAsync(new());
+        await cut.Find(".conditions-container > .condition-row .remove-btn").ClickAsync(new());
+        await cut.Find(".search-btn").ClickAsync(new());
+        Assert.Equal(LogicalOperator.OR, Assert.IsType<FilterGroup>(searched.Filters[0]).NextLogicalOperator);
     }
 
     [Fact]
