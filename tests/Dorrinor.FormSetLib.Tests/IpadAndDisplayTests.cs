@@ -44,7 +44,7 @@ public class IpadAndDisplayTests : LibraryTestContext
             {
                 b.OpenComponent<TForm>(0);
                 b.AddComponentParameter(1, "Form", form);
-                b.AddComponentParameter(2, "TargetCardId", (Guid?)cardId);
+                b.AddComponentParameter(2, "TargetCardId", cardId);
                 b.AddComponentParameter(3, "AdaptiveDeviceType", AdaptiveDeviceType.Phone);
                 b.AddComponentParameter(4, "OnSubmit", EventCallback.Factory.Create(this, onSubmit));
                 b.CloseComponent();

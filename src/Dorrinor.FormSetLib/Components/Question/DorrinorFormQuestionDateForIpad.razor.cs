@@ -32,7 +32,7 @@ public class  DorrinorFormQuestionDateForIpad : Dorrinor.FormSetLib.Base.Base, I
     [Parameter] public AdaptiveDeviceType AdaptiveDeviceType { get; set; }
     [Parameter] public bool IsInTable { get; set; } = false;
     [CascadingParameter(Name = "IsReadOnlyEvent")] private bool IsReadOnly { get; set; }
-    private string _style => $"width: {Question.text_width ?? (short)100}%";
+    private string _style => $"width: {Question.text_width ?? 100}%";
 
     private string FormattedDateFormat => NormalizeDateFormat(Question.date_format);
     private Nullable<DateTime> DisplayValue => (DateTime?)FormSetService?.GetQuestionValue(Question, SubCardId);

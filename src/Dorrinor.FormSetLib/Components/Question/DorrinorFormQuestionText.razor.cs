@@ -361,7 +361,7 @@ namespace Dorrinor.FormSetLib.Components.Question
            builder.AddComponentParameter(59, "Placeholder", Question.prompt_text);
            builder.AddComponentParameter(60, "Required", Question.is_required);
            builder.AddComponentParameter(61, "RequiredError", "此项为必填项");
-           builder.AddComponentParameter(62, "Validation", (object)new Func<string, string>(ValidateInput));
+           builder.AddComponentParameter(62, "Validation", new Func<string, string>(ValidateInput));
            builder.AddComponentParameter(63, "Variant", Variant.Outlined);
            builder.AddComponentParameter(64, "Margin", Margin.Dense);
            builder.AddComponentParameter(65, "Disabled", Question.is_disabled || IsReadOnly);

@@ -1010,7 +1010,7 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
         private static void AddBoolItem(RenderTreeBuilder builder, int sequence, bool value, string text)
         {
             builder.OpenComponent<MudSelectItem<bool?>>(sequence);
-            builder.AddComponentParameter(sequence + 1, "Value", (bool?)value);
+            builder.AddComponentParameter(sequence + 1, "Value", value);
             builder.AddComponentParameter(sequence + 2, "ChildContent", (RenderFragment)(content => content.AddContent(0, text)));
             builder.CloseComponent();
         }

@@ -195,7 +195,7 @@ public class DorrinorFormQuestionNumberForIpad : Base.Base, IAsyncDisposable
             builder.AddComponentParameter(32, "Value", _timeHours);
             builder.AddComponentParameter(33, "ValueChanged", EventCallback.Factory.Create<int?>(this, OnHoursChanged));
             builder.AddComponentParameter(34, "OnBlur", EventCallback.Factory.Create<FocusEventArgs>(this, OnBlurAsync));
-            builder.AddComponentParameter(35, "Min", (int?)0);
+            builder.AddComponentParameter(35, "Min", 0);
             builder.AddComponentParameter(36, "Placeholder", "时");
             builder.AddComponentParameter(37, "Variant", Variant.Outlined);
             builder.AddComponentParameter(38, "Margin", Margin.Dense);
@@ -214,8 +214,8 @@ public class DorrinorFormQuestionNumberForIpad : Base.Base, IAsyncDisposable
             builder.AddComponentParameter(47, "Value", _timeMinutes);
             builder.AddComponentParameter(48, "ValueChanged", EventCallback.Factory.Create<int?>(this, OnMinutesChanged));
             builder.AddComponentParameter(49, "OnBlur", EventCallback.Factory.Create<FocusEventArgs>(this, OnBlurAsync));
-            builder.AddComponentParameter(50, "Min", (int?)0);
-            builder.AddComponentParameter(51, "Max", (int?)59);
+            builder.AddComponentParameter(50, "Min", 0);
+            builder.AddComponentParameter(51, "Max", 59);
             builder.AddComponentParameter(52, "Placeholder", "分");
             builder.AddComponentParameter(53, "Variant", Variant.Outlined);
             builder.AddComponentParameter(54, "Margin", Margin.Dense);
@@ -234,8 +234,8 @@ public class DorrinorFormQuestionNumberForIpad : Base.Base, IAsyncDisposable
             builder.AddComponentParameter(63, "Value", _timeSeconds);
             builder.AddComponentParameter(64, "ValueChanged", EventCallback.Factory.Create<int?>(this, OnSecondsChanged));
             builder.AddComponentParameter(65, "OnBlur", EventCallback.Factory.Create<FocusEventArgs>(this, OnBlurAsync));
-            builder.AddComponentParameter(66, "Min", (int?)0);
-            builder.AddComponentParameter(67, "Max", (int?)59);
+            builder.AddComponentParameter(66, "Min", 0);
+            builder.AddComponentParameter(67, "Max", 59);
             builder.AddComponentParameter(68, "Placeholder", "秒");
             builder.AddComponentParameter(69, "Variant", Variant.Outlined);
             builder.AddComponentParameter(70, "Margin", Margin.Dense);
@@ -761,9 +761,9 @@ public class DorrinorFormQuestionNumberForIpad : Base.Base, IAsyncDisposable
         }
 
         var totalSeconds =
-            ((decimal)(_timeHours ?? 0)) * 3600m +
-            ((decimal)(_timeMinutes ?? 0)) * 60m +
-            ((decimal)(_timeSeconds ?? 0));
+            (_timeHours ?? 0) * 3600m +
+            (_timeMinutes ?? 0) * 60m +
+            (_timeSeconds ?? 0);
 
         return ApplyNumberDecimalPlaces(ConvertTotalSecondsToStoredValue(totalSeconds, unitSecondFactor));
     }

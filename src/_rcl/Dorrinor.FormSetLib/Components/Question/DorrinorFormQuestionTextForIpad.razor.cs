@@ -193,7 +193,7 @@ namespace Dorrinor.FormSetLib.Components.Question
                 builder.AddComponentParameter(50, "Placeholder", Question.prompt_text);
                 builder.AddComponentParameter(51, "Required", Question.is_required);
                 builder.AddComponentParameter(52, "RequiredError", "此项为必填项");
-                builder.AddComponentParameter(53, "Validation", (object)new Func<string, string>(value => ValidateInput(value)));
+                builder.AddComponentParameter(53, "Validation", new Func<string, string>(value => ValidateInput(value)));
                 builder.AddComponentParameter(54, "Variant", Variant.Outlined);
                 builder.AddComponentParameter(55, "Margin", Margin.Dense);
                 builder.AddComponentParameter(56, "Disabled", Question.is_disabled || IsReadOnly);
@@ -212,7 +212,7 @@ namespace Dorrinor.FormSetLib.Components.Question
                 builder.AddComponentParameter(65, "Placeholder", Question.prompt_text);
                 builder.AddComponentParameter(66, "Required", Question.is_required);
                 builder.AddComponentParameter(67, "RequiredError", "此项为必填项");
-                builder.AddComponentParameter(68, "Validation", (object)new Func<string, string>(value => ValidateInput(value)));
+                builder.AddComponentParameter(68, "Validation", new Func<string, string>(value => ValidateInput(value)));
                 builder.AddComponentParameter(69, "Variant", Variant.Outlined);
                 builder.AddComponentParameter(70, "Margin", Margin.Dense);
                 builder.AddComponentParameter(71, "Disabled", Question.is_disabled || IsReadOnly);

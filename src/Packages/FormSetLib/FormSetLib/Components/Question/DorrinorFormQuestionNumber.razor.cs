@@ -203,7 +203,7 @@ public class DorrinorFormQuestionNumber : Base.Base, IAsyncDisposable
             builder.AddComponentParameter(40, "Placeholder", Question.prompt_text ?? "请输入数值");
             builder.AddComponentParameter(41, "Required", Question.is_required);
             builder.AddComponentParameter(42, "RequiredError", "此项为必填项");
-            builder.AddComponentParameter(43, "Validation", (object)new Func<decimal?, string>(ValidateInput));
+            builder.AddComponentParameter(43, "Validation", new Func<decimal?, string>(ValidateInput));
             builder.AddComponentParameter(44, "Variant", Variant.Outlined);
             builder.AddComponentParameter(45, "Margin", Margin.Dense);
             builder.AddComponentParameter(46, "Disabled", Question.is_disabled || IsReadOnly);
@@ -288,7 +288,7 @@ public class DorrinorFormQuestionNumber : Base.Base, IAsyncDisposable
         builder.AddComponentParameter(3, "Value", value);
         builder.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<int?>(this, onChanged));
         builder.AddComponentParameter(5, "OnBlur", EventCallback.Factory.Create<FocusEventArgs>(this, OnBlurAsync));
-        builder.AddComponentParameter(6, "Min", (int?)0);
+        builder.AddComponentParameter(6, "Min", 0);
         if (max.HasValue)
         {
             builder.AddComponentParameter(7, "Max", max);

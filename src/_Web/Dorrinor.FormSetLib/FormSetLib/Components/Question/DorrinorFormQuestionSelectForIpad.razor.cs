@@ -378,7 +378,7 @@ public class DorrinorFormQuestionSelectForIpad : Base.Base, IAsyncDisposable
             case "dropdownlist":
                 builder.OpenComponent<MudSelect<string>>(10);
                 builder.AddComponentParameter(11, "MultiSelection", true);
-                builder.AddComponentParameter(12, "SelectedValues", (IEnumerable<string>)_selectedSet);
+                builder.AddComponentParameter(12, "SelectedValues", _selectedSet);
                 builder.AddComponentParameter(13, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<string>>(this, OnMudSelectedValuesChanged));
                 builder.AddComponentParameter(14, "Disabled", IsReadOnly);
                 builder.AddComponentParameter(15, "Dense", true);

@@ -120,7 +120,7 @@ namespace Dorrinor.FormSetLib.Slot.FormEngine
                 {
                     readOnlyBuilder.OpenComponent<CascadingValue<bool?>>(8);
                     readOnlyBuilder.AddComponentParameter(9, "Name", "IsReadOnly");
-                    readOnlyBuilder.AddComponentParameter(10, "Value", (bool?)IsReadOnlyEvent);
+                    readOnlyBuilder.AddComponentParameter(10, "Value", IsReadOnlyEvent);
                     readOnlyBuilder.AddComponentParameter(11, "ChildContent", (RenderFragment)(actionsBuilder =>
                     {
                         actionsBuilder.OpenComponent<CascadingValue<Func<IFormsetService, Dorrinor.Models.form_card, Guid?, RenderFragment>>>(12);
