@@ -777,8 +777,7 @@ public class DorrinorFormFormForIpadSingle : Base.Base, IAsyncDisposable
     private bool ValidateTextValue(object? value)
     {
         if (value == null) return false;
-        var stringValue = value.ToString();
-        return !string.IsNullOrWhiteSpace(stringValue);
+        return !string.IsNullOrWhiteSpace(value.ToString());
     }
 
     /// <summary>
@@ -808,8 +807,7 @@ public class DorrinorFormFormForIpadSingle : Base.Base, IAsyncDisposable
             return stringCollection.Any(s => !string.IsNullOrWhiteSpace(s));
         }
 
-        var stringValue = value.ToString();
-        return !string.IsNullOrWhiteSpace(stringValue);
+        return !string.IsNullOrWhiteSpace(value.ToString());
     }
 
     /// <summary>
@@ -839,8 +837,7 @@ public class DorrinorFormFormForIpadSingle : Base.Base, IAsyncDisposable
             return filesCollection.Any(f => !string.IsNullOrWhiteSpace(f));
         }
 
-        var stringValue = value.ToString();
-        return !string.IsNullOrWhiteSpace(stringValue);
+        return !string.IsNullOrWhiteSpace(value.ToString());
     }
 
     /// <summary>

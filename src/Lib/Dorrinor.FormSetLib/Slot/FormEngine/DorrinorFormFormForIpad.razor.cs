@@ -300,8 +300,7 @@ public class DorrinorFormFormForIpad : Base.Base, IAsyncDisposable
     private bool ValidateTextValue(object value)
     {
         if (value == null) return false;
-        var textValue = value.ToString();
-        return !string.IsNullOrWhiteSpace(textValue);
+        return !string.IsNullOrWhiteSpace(value.ToString());
     }
 
     /// <summary>
@@ -327,8 +326,7 @@ public class DorrinorFormFormForIpad : Base.Base, IAsyncDisposable
         if (value is IEnumerable<string> stringCollection)
             return stringCollection.Any(s => !string.IsNullOrWhiteSpace(s));
             
-        var stringValue = value.ToString();
-        return !string.IsNullOrWhiteSpace(stringValue);
+        return !string.IsNullOrWhiteSpace(value.ToString());
     }
 
     /// <summary>
@@ -353,8 +351,7 @@ public class DorrinorFormFormForIpad : Base.Base, IAsyncDisposable
         if (value is IEnumerable<string> fileCollection)
             return fileCollection.Any(f => !string.IsNullOrWhiteSpace(f));
             
-        var fileValue = value.ToString();
-        return !string.IsNullOrWhiteSpace(fileValue);
+        return !string.IsNullOrWhiteSpace(value.ToString());
     }
 
     /// <summary>

@@ -65,9 +65,7 @@ namespace Dorrinor.FormSetLib.Components.Question
         {
             get
             {
-                string style = $"width: {Question.text_width ?? 100}%";
-                
-                return style;
+                return $"width: {Question.text_width ?? 100}%";
             }
         }
 

@@ -818,8 +818,7 @@ public class DorrinorFormQuestionSelectForIpad : Base.Base, IAsyncDisposable
     /// </summary>
     private bool IsSelected(string option)
     {
-        var selected = _selectedSet.Contains(option);
-        return selected;
+        return _selectedSet.Contains(option);
     }
 
     /// <summary>
