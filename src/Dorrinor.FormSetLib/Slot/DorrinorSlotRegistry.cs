@@ -55,24 +55,24 @@ public class DorrinorSlotRegistry : IDorrinorSlotRegistry
 
         foreach (var type in types)
         {
-            var fullName = type.Name;
-            int backtickIndex = fullName.IndexOf('`');
+            var componentName = type.Name;
+            int backtickIndex = componentName.IndexOf('`');
             if (backtickIndex > 0)
             {
-                fullName = fullName.Substring(0, backtickIndex);
+                componentName = componentName.Substring(0, backtickIndex);
             }
             
             // 使用组件类名作为默认插槽名（如 DorrinorSelect 可以用 Select 指代，这由注册层定义）
-            _mappings.TryAdd(fullName, type);
+            _mappings.TryAdd(componentName, type);
             
             // 处理带 Zenberio / Dorrinor 前缀的简写
-            if (fullName.StartsWith("Zenberio") && fullName.Length > 8)
+            if (componentName.StartsWith("Zenberio") && componentName.Length > 8)
             {
-                _mappings.TryAdd(fullName.Substring(8), type);
+                _mappings.TryAdd(componentName.Substring(8), type);
             }
-            else if (fullName.StartsWith("Dorrinor") && fullName.Length > 8) 
+            else if (componentName.StartsWith("Dorrinor") && componentName.Length > 8) 
             {
-                _mappings.TryAdd(fullName.Substring(8), type);
+                _mappings.TryAdd(componentName.Substring(8), type);
             }
         }
     }

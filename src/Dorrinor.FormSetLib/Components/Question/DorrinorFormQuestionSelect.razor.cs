@@ -238,14 +238,14 @@ public partial class DorrinorFormQuestionSelect : Dorrinor.FormSetLib.Base.Base,
     }
 
     // 获取禁选选项的逻辑
-    private (List<string> nagetiveTerms, List<string> selectedTerms, bool selectedNegative, bool others)
-        GetNagetiveTermsInfo()
+    private (List<string> negativeTerms, List<string> selectedTerms, bool selectedNegative, bool hasAnySelection)
+        GetNegativeTermsInfo()
     {
         var allNegativeTerms = Question.select_no_others_allowed ?? new List<string>();
         var selectedTerms = allNegativeTerms.Where(term => _selectedSet.Any(s => s == term)).ToList();
         var selectedNegative = selectedTerms.Count > 0;
-        var others = _selectedSet.Count > 0;
-        return (allNegativeTerms, selectedTerms, selectedNegative, others);
+        var hasAnySelection = _selectedSet.Count > 0;
+        return (allNegativeTerms, selectedTerms, selectedNegative, hasAnySelection);
     }
 
     // 判断选项是否可见（根据规则可见性）
@@ -258,7 +258,7 @@ public partial class DorrinorFormQuestionSelect : Dorrinor.FormSetLib.Base.Base,
     // 判断选项是否可选（根据互斥关系）
     private bool IsOptionDisabled(string option)
     {
-        var (nagetiveTerms, selectedTerms, selectedNegative, others) = GetNagetiveTermsInfo();
+        var (negativeTerms, selectedTerms, selectedNegative, hasAnySelection) = GetNegativeTermsInfo();
         bool disableFlag = false;
         bool hiddenFlag = false;
         var questionSpecificDisabled =
@@ -270,10 +270,10 @@ public partial class DorrinorFormQuestionSelect : Dorrinor.FormSetLib.Base.Base,
             var optionIsNegative = selectedTerms.Any(term => option == term);
             disableFlag = !optionIsNegative;
         }
-        else if (others)
+        else if (hasAnySelection)
         {
             // 如果选择了其他选项，不能选择否定项
-            var optionIsNegative = nagetiveTerms.Any(term => option == term);
+            var optionIsNegative = negativeTerms.Any(term => option == term);
             disableFlag = optionIsNegative;
         }
 
@@ -680,16 +680,16 @@ public partial class DorrinorFormQuestionSelect : Dorrinor.FormSetLib.Base.Base,
         if (string.IsNullOrEmpty(changedOption))
             return;
 
-        var nagetiveTerms = Question.select_no_others_allowed ?? new List<string>();
-        if (!nagetiveTerms.Any())
+        var negativeTerms = Question.select_no_others_allowed ?? new List<string>();
+        if (!negativeTerms.Any())
             return;
 
-        bool isNegativeOption = nagetiveTerms.Any(term => changedOption == term);
+        bool isNegativeOption = negativeTerms.Any(term => changedOption == term);
         if (isNegativeOption)
         {
             // 清除所有非否定项选项
             var toRemove = _selectedSet.Where(item =>
-                !nagetiveTerms.Any(term => item == term)).ToList();
+                !negativeTerms.Any(term => item == term)).ToList();
             foreach (var item in toRemove)
             {
                 _selectedSet.Remove(item);
@@ -699,7 +699,7 @@ public partial class DorrinorFormQuestionSelect : Dorrinor.FormSetLib.Base.Base,
         {
             // 清除所有否定项选项
             var toRemove = _selectedSet.Where(item =>
-                nagetiveTerms.Any(term => item == term)).ToList();
+                negativeTerms.Any(term => item == term)).ToList();
             foreach (var item in toRemove)
             {
                 _selectedSet.Remove(item);

@@ -775,14 +775,14 @@ public class DorrinorFormQuestionSelectForIpad : Base.Base, IAsyncDisposable
     /// 获取否定词汇的相关信息
     /// </summary>
     /// <returns>返回否定词汇列表、已选中的否定词汇、是否选中了否定词汇、是否选中了其他选项</returns>
-    private (List<string> NagetiveTerms, List<string> SelectedNagetiveTerms, bool HasNagetiveTerms, bool HasNonNagetiveTermsSelected) GetNagetiveTermsInfo()
+    private (List<string> NegativeTerms, List<string> SelectedNegativeTerms, bool HasSelectedNegativeTerm, bool HasAnySelection) GetNegativeTermsInfo()
     {
-        var NagetiveTerms = Question.select_no_others_allowed ?? new List<string>();
-        var selectedNagetiveTerms = NagetiveTerms.Where(term => _selectedSet.Any(s => s == term)).ToList();
-        var hasNagetiveTermsInSelected = selectedNagetiveTerms.Count > 0;
-        var hasNonNagetiveTermsSelected = _selectedSet.Count > 0;
+        var NegativeTerms = Question.select_no_others_allowed ?? new List<string>();
+        var selectedNegativeTerms = NegativeTerms.Where(term => _selectedSet.Any(s => s == term)).ToList();
+        var hasSelectedNegativeTerm = selectedNegativeTerms.Count > 0;
+        var hasAnySelection = _selectedSet.Count > 0;
 
-        return (NagetiveTerms, selectedNagetiveTerms, hasNagetiveTermsInSelected, hasNonNagetiveTermsSelected);
+        return (NegativeTerms, selectedNegativeTerms, hasSelectedNegativeTerm, hasAnySelection);
     }
 
     /// <summary>
@@ -796,18 +796,18 @@ public class DorrinorFormQuestionSelectForIpad : Base.Base, IAsyncDisposable
 
     private bool IsOptionDisabled(string option)
     {
-        var (NagetiveTerms, selectedNagetiveTerms, hasNagetiveTermsInSelected, hasNonNagetiveTermsSelected) = GetNagetiveTermsInfo();
+        var (NegativeTerms, selectedNegativeTerms, hasSelectedNegativeTerm, hasAnySelection) = GetNegativeTermsInfo();
         var isRepeatedSelect = OptionDedupContext?.IsOptionDisabled(Question, SubCardId, option, _selectedSet.Contains(option)) ?? false;
 
-        if (hasNagetiveTermsInSelected)
+        if (hasSelectedNegativeTerm)
         {
-            var nonNagetivetTerm = selectedNagetiveTerms.Any(term => option == term);
-            return (!nonNagetivetTerm) || isRepeatedSelect;
+            var isSelectedNegativeTerm = selectedNegativeTerms.Any(term => option == term);
+            return (!isSelectedNegativeTerm) || isRepeatedSelect;
         }
-        else if (hasNonNagetiveTermsSelected)
+        else if (hasAnySelection)
         {
-            var nagetivetTerm = NagetiveTerms.Any(term => option == term);
-            return nagetivetTerm || isRepeatedSelect;
+            var isNegativeTerm = NegativeTerms.Any(term => option == term);
+            return isNegativeTerm || isRepeatedSelect;
         }
 
         return isRepeatedSelect;
@@ -1180,18 +1180,18 @@ public class DorrinorFormQuestionSelectForIpad : Base.Base, IAsyncDisposable
         if (string.IsNullOrEmpty(changedOption)) return;
 
         // 获取否定答案列表（互斥选项）
-        var nagetiveTerms = Question.select_no_others_allowed ?? new List<string>();
-        if (!nagetiveTerms.Any()) return;
+        var negativeTerms = Question.select_no_others_allowed ?? new List<string>();
+        if (!negativeTerms.Any()) return;
 
         // 判断刚刚改变的选项是否为否定词汇（互斥选项）
-        bool isSelectedNagetiveTerm = nagetiveTerms.Any(term => changedOption == term);
+        bool isSelectedNegativeTerm = negativeTerms.Any(term => changedOption == term);
 
         // 清理与刚刚改变的选项互斥的选项
-        if (isSelectedNagetiveTerm)
+        if (isSelectedNegativeTerm)
         {
             // 如果刚刚选中了互斥词汇，则清空普通选项
             var validSelectedOptions = _selectedSet
-                .Where(item => !nagetiveTerms.Any(term => item == term))
+                .Where(item => !negativeTerms.Any(term => item == term))
                 .ToList();
 
             // 移除不兼容的选项
@@ -1204,7 +1204,7 @@ public class DorrinorFormQuestionSelectForIpad : Base.Base, IAsyncDisposable
         {
             // 如果刚刚选中了普通选项，则清空互斥词汇
             var incompatibleValues = _selectedSet
-                .Where(item => nagetiveTerms.Any(term => item == term))
+                .Where(item => negativeTerms.Any(term => item == term))
                 .ToList();
 
             // 移除不兼容的选项
