@@ -43,6 +43,7 @@ public class FormSetTests : LibraryTestContext
                 .Add(x => x.OnSubmit, () => onSubmit?.Invoke())))
             .FindComponent<DorrinorFormSetIndex>();
         index.WaitForAssertion(() => Assert.NotNull(_service));
+        index.WaitForElement("[id^=question-]"); // 表单已渲染出题目
         return index;
     }
 
