@@ -5,6 +5,7 @@ using Dorrinor.Models;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using MudBlazor;
 
 namespace Dorrinor.FormSetLib.Tests;
@@ -165,5 +166,25 @@ public class AdvancedSearchTests : LibraryTestContext
         Assert.True(restored);
         Assert.Empty(cut.FindAll(".cascader-level-dropdown"));
         Assert.Equal("随访 > 基线资料 > 一般情况 > 性别", cut.Find(".cascader-label").TextContent);
+    }
+
+    [Fact]
+    public async Task Cascader_selects_a_parent_when_allowed_and_drops_its_click_outside_listener_when_removed()
+    {
+        var listener = JSInterop.SetupModule(i => i.Identifier == "registerClickOutside");
+        TreeSelectItem[]? selected = null;
+        var cut = Render<LazyLoadCascader>(p => p.Add(c => c.Items, _items).Add(c => c.ParentSelectable, true)
+            .Add(c => c.OnSelectedItemChanged, path => selected = path));
+
+        await cut.Find(".form-control").ClickAsync(new());
+        await cut.Find("#cascader-item-0-fs").ClickAsync(new());
+        Assert.Equal(["fs"], selected!.Select(i => i.Value));
+        Assert.Empty(cut.FindAll(".cascader-level-dropdown"));
+
+        // 组件移除后不再响应点击外部
+        var dotNetRef = Assert.IsType<DotNetObjectReference<LazyLoadCascader>>(JSInterop.Invocations["registerClickOutside"].Single().Arguments[0]);
+        await DisposeComponentsAsync();
+        listener.VerifyInvoke("dispose");
+        Assert.Throws<ObjectDisposedException>(() => dotNetRef.Value);
     }
 }

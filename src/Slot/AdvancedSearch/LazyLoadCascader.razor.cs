@@ -94,7 +94,7 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
             }
             __builder.CloseElement();
             __builder.AddMarkupContent(41, "\n\n\n");
-            __builder.AddMarkupContent(42, "<script b-b9zo9o7rty>\n    window.updateCascaderDropdownPosition = (function() {\n        const updateQueue = new Map();\n        let isProcessing = false;\n\n        function processQueue() {\n            if (isProcessing || updateQueue.size === 0) return;\n\n            isProcessing = true;\n\n            try {\n                // 逐个处理更新请求，确保每个都能正确定位\n                for (const [dropdownId, { parentItemId, leftOffset }] of updateQueue) {\n                    // 多次尝试获取元素，确保DOM已渲染\n                    let attempts = 0;\n                    const maxAttempts = 5;\n\n                    const tryPosition = () => {\n                        const parentItem = document.getElementById(parentItemId);\n                        const dropdown = document.getElementById(dropdownId);\n\n                        if (parentItem && dropdown) {\n                            const parentRect = parentItem.getBoundingClientRect();\n                            const cascaderContainer = parentItem.closest('.bb-cascader');\n\n                            if (cascaderContainer && parentRect.width > 0 && parentRect.height > 0) {\n                                const containerRect = cascaderContainer.getBoundingClientRect();\n                                const relativeTop = parentRect.top - containerRect.top;\n\n                                if (relativeTop >= 0 && relativeTop < 1000) {\n                                    dropdown.style.left = leftOffset + 'px';\n                                    dropdown.style.top = relativeTop + 'px';\n                                    return true; // 定位成功\n                                }\n                            }\n                        }\n\n                        // 如果定位失败且还有重试次数，延迟重试\n                        attempts++;\n                        if (attempts < maxAttempts) {\n                            setTimeout(tryPosition, 10);\n                        }\n                        return false;\n                    };\n\n                    tryPosition();\n                }\n\n                updateQueue.clear();\n            } catch (error) {\n                // 静默处理错误\n            } finally {\n                isProcessing = false;\n            }\n        }\n\n        const updateFunction = function(parentItemId, dropdownId, leftOffset) {\n            updateQueue.set(dropdownId, { parentItemId, leftOffset });\n\n            // 使用requestAnimationFrame确保在下一帧更新\n            requestAnimationFrame(processQueue);\n        };\n\n        // 添加清理缓存的方法\n        updateFunction.clearCache = function() {\n            updateQueue.clear();\n            isProcessing = false;\n        };\n\n        return updateFunction;\n    })();\n\n    window.registerClickOutside = function(dotNetRef) {\n        document.addEventListener('click', function(event) {\n            const cascaderElement = event.target.closest('.bb-cascader');\n            if (!cascaderElement) {\n                const hasOpenDropdown = document.querySelectorAll('.cascader-level-dropdown').length > 0;\n                if (hasOpenDropdown) {\n                    try {\n                        dotNetRef.invokeMethodAsync('OnClickOutside');\n                    } catch (error) {\n                        // 静默处理错误\n                    }\n                }\n            }\n        });\n    };\n</script>");
+            __builder.AddMarkupContent(42, "<script b-b9zo9o7rty>\n    window.updateCascaderDropdownPosition = (function() {\n        const updateQueue = new Map();\n        let isProcessing = false;\n\n        function processQueue() {\n            if (isProcessing || updateQueue.size === 0) return;\n\n            isProcessing = true;\n\n            try {\n                // 逐个处理更新请求，确保每个都能正确定位\n                for (const [dropdownId, { parentItemId, leftOffset }] of updateQueue) {\n                    // 多次尝试获取元素，确保DOM已渲染\n                    let attempts = 0;\n                    const maxAttempts = 5;\n\n                    const tryPosition = () => {\n                        const parentItem = document.getElementById(parentItemId);\n                        const dropdown = document.getElementById(dropdownId);\n\n                        if (parentItem && dropdown) {\n                            const parentRect = parentItem.getBoundingClientRect();\n                            const cascaderContainer = parentItem.closest('.bb-cascader');\n\n                            if (cascaderContainer && parentRect.width > 0 && parentRect.height > 0) {\n                                const containerRect = cascaderContainer.getBoundingClientRect();\n                                const relativeTop = parentRect.top - containerRect.top;\n\n                                if (relativeTop >= 0 && relativeTop < 1000) {\n                                    dropdown.style.left = leftOffset + 'px';\n                                    dropdown.style.top = relativeTop + 'px';\n                                    return true; // 定位成功\n                                }\n                            }\n                        }\n\n                        // 如果定位失败且还有重试次数，延迟重试\n                        attempts++;\n                        if (attempts < maxAttempts) {\n                            setTimeout(tryPosition, 10);\n                        }\n                        return false;\n                    };\n\n                    tryPosition();\n                }\n\n                updateQueue.clear();\n            } catch (error) {\n                // 静默处理错误\n            } finally {\n                isProcessing = false;\n            }\n        }\n\n        const updateFunction = function(parentItemId, dropdownId, leftOffset) {\n            updateQueue.set(dropdownId, { parentItemId, leftOffset });\n\n            // 使用requestAnimationFrame确保在下一帧更新\n            requestAnimationFrame(processQueue);\n        };\n\n        // 添加清理缓存的方法\n        updateFunction.clearCache = function() {\n            updateQueue.clear();\n            isProcessing = false;\n        };\n\n        return updateFunction;\n    })();\n\n    window.registerClickOutside = function(dotNetRef) {\n        const onClick = function(event) {\n            const cascaderElement = event.target.closest('.bb-cascader');\n            if (!cascaderElement) {\n                const hasOpenDropdown = document.querySelectorAll('.cascader-level-dropdown').length > 0;\n                if (hasOpenDropdown) {\n                    try {\n                        dotNetRef.invokeMethodAsync('OnClickOutside');\n                    } catch (error) {\n                        // 静默处理错误\n                    }\n                }\n            }\n        };\n        document.addEventListener('click', onClick);\n\n        // 组件销毁时移除监听\n        return { dispose: () => document.removeEventListener('click', onClick) };\n    };\n</script>");
         }
         #region JSRuntime注入
         [Inject] private IJSRuntime JSRuntime { get; set; } = default!;
@@ -128,6 +128,8 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
         private Dictionary<string, List<TreeSelectItem>> _childrenCache = new();
         private string _originalValue = "";
         private List<TreeSelectItem> _originalSelectedPath = new();
+        private DotNetObjectReference<LazyLoadCascader>? _dotNetRef;
+        private IJSObjectReference? _clickOutsideListener;
 
         protected override async Task OnParametersSetAsync()
         {
@@ -148,7 +150,8 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
             if (firstRender)
             {
                 // 注册点击外部事件处理
-                await JSRuntime.InvokeVoidAsync("registerClickOutside", DotNetObjectReference.Create(this));
+                _dotNetRef = DotNetObjectReference.Create(this);
+                _clickOutsideListener = await JSRuntime.InvokeAsync<IJSObjectReference>("registerClickOutside", _dotNetRef);
             }
         }
 
@@ -418,13 +421,13 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
             SelectedPath = SelectedPath.Take(level).ToList();
             SelectedPath.Add(item);
 
-            if (HasChildren(item))
+            if (HasChildren(item) && !ParentSelectable)
             {
                 await LoadNextLevel(level, item);
             }
             else
             {
-                // 没有子节点，完成选择
+                // 没有子节点或父节点可选，完成选择
                 await CompleteSelection();
             }
         }
@@ -601,6 +604,11 @@ namespace Dorrinor.FormSetLib.Slot.AdvancedSearch
             _childrenCache?.Clear();
             ActiveMenus?.Clear();
             SelectedPath?.Clear();
+
+            // 移除点击外部监听并释放 .NET 对象引用
+            _ = _clickOutsideListener?.InvokeVoidAsync("dispose");
+            _ = _clickOutsideListener?.DisposeAsync();
+            _dotNetRef?.Dispose();
         }
 
         // 定期清理缓存的方法

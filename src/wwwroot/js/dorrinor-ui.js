@@ -1,7 +1,7 @@
 // Dorrinor.FormSetLib 的全局函数(经典脚本,宿主在 App.razor 中以 <script> 引用):
 // window.DorrinorUI(ZenberioTimeline / ZenberioDataList 的懒加载观察与滚动)、
 // downloadFileFromBase64(AdvancedSearch 导出)、
-// registerClickOutside / updateCascaderDropdownPosition(LazyLoadCascader;组件内联的 <script> 在 Blazor 中不会执行)
+// registerClickOutside / updateCascaderDropdownPosition(LazyLoadCascader;组件内联的 <script> 渲染时以同样的函数覆盖)
 (function () {
     'use strict';
 
@@ -112,13 +112,15 @@
         return updateFunction;
     })();
 
-    // 点击级联选择器以外的地方且有展开的下拉时,回调 .NET 的 OnClickOutside
+    // 点击级联选择器以外的地方且有展开的下拉时,回调 .NET 的 OnClickOutside;返回的对象在组件销毁时 dispose 移除监听
     window.registerClickOutside = function (dotNetRef) {
-        document.addEventListener('click', function (event) {
+        const onClick = function (event) {
             if (!event.target.closest('.bb-cascader')
                 && document.querySelectorAll('.cascader-level-dropdown').length > 0) {
                 dotNetRef.invokeMethodAsync('OnClickOutside').catch(() => { });
             }
-        });
+        };
+        document.addEventListener('click', onClick);
+        return { dispose: () => document.removeEventListener('click', onClick) };
     };
 })();
